@@ -193,8 +193,8 @@ public class zenderiaFXManager
 		//< Utility.
 		DumpPool<zenderiaFX4KeyAnimValue>(sb);
 		DumpPool<zenderiaFX4KeyAnimValue.Param>(sb);
-		DumpPool<zenderiaPool_zenderiaMemReader>(sb);
-		DumpPool<zenderiaPool_StringBuilder>(sb);
+		DumpPool<zenderiaMemReader>(sb);
+		DumpPool<StringBuilder>(sb);
 		DumpListPool<zenderiaList<string>>(sb);
 		DumpListPool<zenderiaList<float>>(sb);
 		DumpPool<zenderiaList<int>>(sb);

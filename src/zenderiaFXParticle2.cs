@@ -592,7 +592,7 @@ namespace rhyme
 
 					//サンプル作成
 					tag = r.popUInt();
-					if (tag == (uint)zenderiaFXBinary.DATA_TYPE.OBJECT_P2EMITTER) {
+					if (tag == (uint)zenderiaFXBinary.DATA_TYPE.OBJECT_PARTICLE2) {
 						zenderiaFXParticle2 new_obj = zenderiaTPool<zenderiaFXParticle2>.Get();
 						new_obj.SetParam(r, init_work);
 						init_work.sample = new_obj;
@@ -956,7 +956,7 @@ namespace rhyme
 					
 					force_param.fx_pos = m_p2child_work.root.m_plug.GetFx().transform.position;
 					//スケールをオーバーライドするか？
-					if ((m_p2child_work.param.flags&(uint)zenderiaFXParticle2ChildParam.FLAG.SCALE_OVERRIDE) != 0) {
+					if ((m_p2child_work.param.flags&(uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_SCALE) != 0) {
 						force_param.scale = m_p2child_plug.scale;
 					} else {
 						force_param.scale = m_p2child_work.root.m_plug.transform.lossyScale;
@@ -1472,7 +1472,7 @@ namespace rhyme
 				colors			= child_parent.m_colors;
 
 				//スケールをオーバーライドするか？
-				if ((m_p2child_work.param.flags&(uint)zenderiaFXParticle2ChildParam.FLAG.SCALE_OVERRIDE) != 0) {
+				if ((m_p2child_work.param.flags&(uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_SCALE) != 0) {
 					scale = m_p2child_plug.scale;
 				} else {
 					scale			= m_p2child_work.root.m_plug.transform.lossyScale;
@@ -1946,7 +1946,7 @@ namespace rhyme
 								for (int i = 0, max = param.forces.size; i < max; ++i) {
 									zenderiaFXParticleForceBase force = param.forces[i];
 									
-									if ((force.GetFlags()&(uint)zenderiaFXParticleForceBase.DEF.USE_PARTICLE) != 0) {
+									if ((force.GetFlags()&(uint)zenderiaFXParticleForceBase.FLAG.ENABLE) != 0) {
 										force_apply_param.frame			= ptcl.frame;
 										
 										float force_calc_start			= force.GetStartFrame();
@@ -2225,15 +2225,15 @@ namespace rhyme
 											zenderiaFXParticle2ChildPlug c_plug	= own_c.m_p2child_plug;
 											zenderiaFXParticle2ChildWork c_cur	= own_c.m_p2child_work;
 											uint flags =	c_cur.param.flags;
-											if ( (flags & (uint)zenderiaFXParticle2ChildParam.FLAG.ALPHA_OVERRIDE) != 0) { //透明度
+											if ( (flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_ALPHA) != 0) { //透明度
 												c_plug.color.a			= calc_color.a;
 											}
-											if ((flags & (uint)zenderiaFXParticle2ChildParam.FLAG.COLOR_OVERRIDE) != 0) { //色
+											if ((flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_COLOR) != 0) { //色
 												c_plug.color.r		= calc_color.r;
 												c_plug.color.g		= calc_color.g;
 												c_plug.color.b		= calc_color.b;
 											}
-											if ((flags & (uint)zenderiaFXParticle2ChildParam.FLAG.ROT_OVERRIDE) != 0) {
+											if ((flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_ROT) != 0) {
 												//回転
 												if (c_cur.is_rot_identity) {
 													c_plug.rot					= rev_rot;
@@ -2245,7 +2245,7 @@ namespace rhyme
 												c_plug.rot					= c_cur.rot;
 											}
 											
-											if ((flags & (uint)zenderiaFXParticle2ChildParam.FLAG.SCALE_OVERRIDE) != 0) { //スケール
+											if ((flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_SCALE) != 0) { //スケール
 												c_plug.scale			= calc_scale;
 											}
 											

@@ -327,7 +327,7 @@ namespace rhyme
 				var work = child_objects[i];
 				if ( work != null && work != zenderiaFXObjectBase.INVALID ){
 					var obj = (zenderiaFXObject)work;
-					if ( (obj.m_p2child_work.param.flags&(uint)zenderiaFXParticle2ChildParam.EControl.RELEASE_POOL) == 0 ) {
+					if ( (obj.m_p2child_work.param.flags&(uint)zenderiaFXParticle2ChildParam.FLAG.DELETE_WITH_PARENT) == 0 ) {
 						// エミッターに戻す.
 						if ( m_p2child_work != null ){
 							m_p2child_work.root.m_child_objs.Add( obj );
@@ -450,15 +450,15 @@ namespace rhyme
 						var flags = childwork.param.flags;
 
 						// パーティクルのステータスに適用させる設定.
-						if ( (flags&(uint)zenderiaFXParticle2ChildParam.EControl.STATUS_ALPHA) != 0 ){
+						if ( (flags&(uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_ALPHA) != 0 ){
 							plug.color.a = info.color.a;
 						}
-						if ( (flags&(uint)zenderiaFXParticle2ChildParam.EControl.STATUS_RGB) != 0 ){
+						if ( (flags&(uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_COLOR) != 0 ){
 							plug.color.r = info.color.r;
 							plug.color.g = info.color.g;
 							plug.color.b = info.color.b;
 						}
-						if ( (flags&(uint)zenderiaFXParticle2ChildParam.EControl.STATUS_ROT) != 0 ){
+						if ( (flags&(uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_ROT) != 0 ){
 							if ( childwork.is_rot_identity ){
 								plug.rot = info.rot;
 							}else{
@@ -467,7 +467,7 @@ namespace rhyme
 						}else if ( childwork.is_rot_identity == false ){
 							plug.rot = childwork.rot;
 						}
-						if ( (flags&(uint)zenderiaFXParticle2ChildParam.EControl.STATUS_SCALE) != 0 ){
+						if ( (flags&(uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_SCALE) != 0 ){
 							plug.scale = info.scale;
 						}
 						// Position always follows the particle. Rotation, scale and colour follow

@@ -1,5 +1,16 @@
 namespace rhyme
 {
+    // Indexes of the six planes that CalculateFrustumPlanes writes.
+    public enum FRUSTUM_PLANE
+    {
+        LEFT,
+        RIGHT,
+        BOTTOM,
+        TOP,
+        NEAR,
+        FAR,
+    }
+
     public class zenderiaUtil
     {
         // 高速平方根
