@@ -187,7 +187,7 @@ namespace rhyme
 		public override void Update( Camera camera, float elapsed_frame )
 		{
 			Vector3 pos = m_plug.transform.position;
-			Step( pos, elapsed_frame, m_plug.IsEnable( m_fx.GetCurFrame() ) );
+			Step( pos, elapsed_frame, m_plug.IsEnable( m_fx.GetCurFrame() ) && CanEmit() );
 			SetLastUsePolyIdx( WriteRibbon( this, 0, pos, m_plug.real_color ) );
 		}
 
@@ -236,7 +236,7 @@ namespace rhyme
 
 		public override bool CUD( float elapsed_frame )
 		{
-			Step( m_p2child_plug.pos, elapsed_frame, m_p2child_plug.enable );
+			Step( m_p2child_plug.pos, elapsed_frame, CanEmit() );
 			return true;
 		}
 
@@ -264,7 +264,7 @@ namespace rhyme
 					return false;
 				}
 			}
-			Step( m_p2child_plug.pos, elapsed_frame, m_p2child_plug.enable );
+			Step( m_p2child_plug.pos, elapsed_frame, CanEmit() );
 			return true;
 		}
 
