@@ -593,11 +593,13 @@ namespace rhyme
 		{
 			_transform = transform;
 			m_rand = zenderiaTPool<zenderiaXorShift>.Get();
+			// Counted where OnDestroy is paired, so an effect destroyed before its Start is not
+			// taken off a count it never joined.
+			zenderiaFXManager.FxNum++;
 		}
 
 		private void Start()
 		{
-			zenderiaFXManager.FxNum++;
 			InitFx();
 
 			// When all three extend flags are set, no captured transform is needed, so the capture
