@@ -70,6 +70,12 @@ namespace rhyme.Tests
 			zenderiaFXManager.MasterPlayRate = 0.5f;
 			Run(2);
 			Assert.InRange(fx.GetCurFrame(), 21.9f, 22.1f);
+
+			// Reset starts the frames over on the same plug objects.
+			fx.Reset = true;
+			Run();
+			Assert.InRange(fx.GetCurFrame(), 0.4f, 0.6f);
+			Assert.Equal(1, fx.transform.childCount);
 			Object.DestroyImmediate(fx.gameObject);
 		}
 	}
