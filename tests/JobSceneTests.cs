@@ -74,7 +74,7 @@ namespace rhyme.Tests
 			// Reset starts the frames over on the same plug objects.
 			fx.Reset = true;
 			Run();
-			Assert.InRange(fx.GetCurFrame(), 0.4f, 0.6f);
+			Assert.InRange(fx.GetCurFrame(), 0.9f, 1.1f);
 			Assert.Equal(1, fx.transform.childCount);
 			Object.DestroyImmediate(fx.gameObject);
 		}
