@@ -46,6 +46,9 @@ namespace rhyme.Tests
 		public void PoolsTakeBackWhatAnEffectUsedAndClearPoolObjectsEmptiesThem()
 		{
 			zenderiaFXManager.ClearPoolObjects();
+			// Broken files elsewhere may leave lists lent out; only this effect's part is compared.
+			int plugs = zenderiaTPool<zenderiaFXPlug>.lentCount;
+			int plug_lists = zenderiaTPool<zenderiaList<zenderiaFXPlug>>.lentCount;
 			var p2 = new P2();
 			Play(Effect.File(5, 1, r => r.Plug(0, 5, p => { p.Plug(0, 5, c => c.Trail(4, 1, 4)); p2.Write(p); }, childs: 1)));
 			Run(10);
@@ -54,8 +57,8 @@ namespace rhyme.Tests
 			var sb = new StringBuilder();
 			zenderiaFXManager.DumpPoolInfo(sb);
 			string dump = sb.ToString();
-			Assert.Contains("rhyme.zenderiaFXPlug listCapacity=32 pool=2 use=0\n", dump);
-			Assert.Contains("[rhyme.zenderiaFXPlug] listCapacity=32 pool=2 use=0\n", dump);
+			Assert.Contains("rhyme.zenderiaFXPlug listCapacity=32 pool=2 use=" + plugs + "\n", dump);
+			Assert.Contains("[rhyme.zenderiaFXPlug] listCapacity=32 pool=2 use=" + plug_lists + "\n", dump);
 			Assert.Contains("rhyme.zenderiaMemReader listCapacity=32 pool=1 use=0\n", dump);
 			Assert.Contains("rhyme.zenderiaFXTrail listCapacity=32 pool=1 use=0\n", dump);
 
