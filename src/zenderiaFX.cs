@@ -632,20 +632,9 @@ namespace rhyme
 				m_res_load_work = null;
 			}
 
-			if( m_plugs != null )
-			{
-				for( int i = 0, e = m_plugs.size; i < e; i++ )
-				{
-					m_plugs[i].OnDestroy();
-					m_plugs[i].Clear();
-					// Each plug returns to the pool only after its own teardown. The list itself
-					// is returned last.
-					zenderiaTPool<zenderiaFXPlug>.Release( ref m_plugs.buffer[i] );
-				}
-
-				m_plugs.Clear();
-				zenderiaTPool<zenderiaList<zenderiaFXPlug>>.Release( ref m_plugs );
-			}
+			// Each plug returns to the pool only after its own teardown. The list itself is
+			// returned last.
+			zenderiaFXPlug.ReleasePool( ref m_plugs );
 
 			RemoveList();
 			zenderiaFXManager.FxNum--;

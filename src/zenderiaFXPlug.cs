@@ -326,21 +326,29 @@ namespace rhyme
 				zenderiaTPool<zenderiaList<zenderiaFXTrigger>>.Release( ref m_triggers );
 			}
 
-			if( m_plugs != null )
-			{
-				for( int i = 0, e = m_plugs.size; i < e; i++ )
-				{
-					m_plugs[i].OnDestroy();
-					m_plugs[i].Clear();
-					zenderiaTPool<zenderiaFXPlug>.Release( ref m_plugs.buffer[i] );
-				}
-				m_plugs.Clear();
-				zenderiaTPool<zenderiaList<zenderiaFXPlug>>.Release( ref m_plugs );
-			}
+			ReleasePool( ref m_plugs );
 
 			if( m_game_object != null )
 			{
 				Object.Destroy( m_game_object );
+			}
+		}
+
+		/// <summary>
+		/// Each plug of the list is torn down, cleared and pooled, then the list itself.
+		/// </summary>
+		public static void ReleasePool( ref zenderiaList<zenderiaFXPlug> plugs )
+		{
+			if( plugs != null )
+			{
+				for( int i = 0, e = plugs.size; i < e; i++ )
+				{
+					plugs[i].OnDestroy();
+					plugs[i].Clear();
+					zenderiaTPool<zenderiaFXPlug>.Release( ref plugs.buffer[i] );
+				}
+				plugs.Clear();
+				zenderiaTPool<zenderiaList<zenderiaFXPlug>>.Release( ref plugs );
 			}
 		}
 
