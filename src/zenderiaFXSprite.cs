@@ -35,7 +35,7 @@ namespace rhyme
 		public override void Init()
 		{
 			InitMaterial();
-			CreateMesh( 1, Color.white, ms_uvs );
+			CreateMesh( 1, Color.white, ms_full_uvs );
 		}
 
 		public override void Update( Camera camera, float elapsed_frame )
@@ -88,12 +88,5 @@ namespace rhyme
 			Graphics.DrawMesh( m_mesh, m_plug.transform.position + m_fx.draw_view_shift, Quaternion.identity, m_mate, m_fx.gameObject.layer, camera );
 			m_fx.draw_view_shift += m_fx.add_view_shift;
 		}
-
-		private static Vector2[] ms_uvs = {
-			new Vector2( 0, 0 ),
-			new Vector2( 1, 0 ),
-			new Vector2( 0, 1 ),
-			new Vector2( 1, 1 )
-		};
 	}
 }

@@ -180,7 +180,7 @@ namespace rhyme
 		public override void Init()
 		{
 			InitMaterial();
-			CreateMesh( GetQuadMax(), Color.white, ms_uvs );
+			CreateMesh( GetQuadMax(), Color.white, ms_full_uvs );
 			ReleasePoints();
 		}
 
@@ -218,7 +218,7 @@ namespace rhyme
 		public override void CSI( int num )
 		{
 			InitMaterial();
-			CreateMesh( GetQuadMax() * ( ( num > 0 ) ? num : 1 ), Color.white, ms_uvs );
+			CreateMesh( GetQuadMax() * ( ( num > 0 ) ? num : 1 ), Color.white, ms_full_uvs );
 		}
 
 		//! 粒子ごとのインスタンス：パラメータとワークはサンプルと共有
@@ -304,12 +304,5 @@ namespace rhyme
 			}
 			base.ReleasePools();
 		}
-
-		private static Vector2[] ms_uvs = {
-			new Vector2( 0, 0 ),
-			new Vector2( 1, 0 ),
-			new Vector2( 0, 1 ),
-			new Vector2( 1, 1 )
-		};
 	}
 }

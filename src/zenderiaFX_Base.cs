@@ -51,6 +51,8 @@ namespace rhyme
 		public int m_max_poly_idx;
 		public int m_last_use_poly_idx;
 		protected int m_res_id;
+		//! テクスチャ全体のUV（CreateMesh用、SetVtxPosの頂点順）
+		protected static readonly Vector2[] ms_full_uvs = { new Vector2( 0, 0 ), new Vector2( 1, 0 ), new Vector2( 0, 1 ), new Vector2( 1, 1 ) };
 		public int m_child_pi;
 		public zenderiaFXParticle2ChildWork m_p2child_work;
 		public zenderiaFXParticle2ChildPlug m_p2child_plug;
