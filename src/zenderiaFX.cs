@@ -258,8 +258,24 @@ namespace rhyme
 			if( m_extend_pos )
 			{
 				// m_init_pos is stored as an offset from the parent when m_extend_pos is set, and
-				// as a world position otherwise. LateUpdate relies on this split.
-				m_init_pos = _transform.position - transform.parent.transform.position;
+				// as a world position otherwise. LateUpdate relies on this split. With m_extend_rot,
+				// LateUpdate turns the offset by the parent's rotation, so it is kept in the parent's
+				// axes; with only m_extend_scale, it scales it by the parent's scale, so that is
+				// taken out.
+				Transform parent_transform = transform.parent.transform;
+				m_init_pos = _transform.position - parent_transform.position;
+
+				if( m_extend_rot )
+				{
+					m_init_pos = Quaternion.Inverse( parent_transform.rotation ) * m_init_pos;
+				}
+				else if( m_extend_scale )
+				{
+					Vector3 scale = parent_transform.lossyScale;
+					m_init_pos.x = ( scale.x != 0 ) ? m_init_pos.x / scale.x : m_init_pos.x;
+					m_init_pos.y = ( scale.y != 0 ) ? m_init_pos.y / scale.y : m_init_pos.y;
+					m_init_pos.z = ( scale.z != 0 ) ? m_init_pos.z / scale.z : m_init_pos.z;
+				}
 			}
 			else
 			{
@@ -710,14 +726,15 @@ namespace rhyme
 				}
 
 				// Cancels the parent's scale so the world size stays at the captured local scale.
-				// A zero parent axis falls back to 1 to avoid dividing by zero. This path
+				// A zero parent axis falls back to 1 to avoid dividing by zero. Once the parent's
+				// scale is back at one, this runs again to put the captured scale back. This path
 				// dereferences the parent, so it requires one.
 				if( m_extend_scale == false )
 				{
 					Transform target_transform = _transform.parent.transform;
 					Vector3 target_lossy_scale = target_transform.lossyScale;
 
-					if( target_lossy_scale.x != 1 || target_lossy_scale.y != 1 || target_lossy_scale.z != 1 )
+					if( target_lossy_scale.x != 1 || target_lossy_scale.y != 1 || target_lossy_scale.z != 1 || _transform.localScale.Equals( m_init_scale ) == false )
 					{
 						target_lossy_scale.x = ( target_lossy_scale.x != 0 ) ? m_init_scale.x / target_lossy_scale.x : 1;
 						target_lossy_scale.y = ( target_lossy_scale.y != 0 ) ? m_init_scale.y / target_lossy_scale.y : 1;

@@ -704,8 +704,10 @@ namespace rhyme
             {
                 if (param.rand == 0 || wa == null)
                 {
+                    // An unshared range follows each value, so the values sit every second float.
+                    int step = (param.rand != 0 && param.rand_share == 0) ? 2 : 1;
                     out_.x = param.datas[0];
-                    out_.y = param.datas[1];
+                    out_.y = param.datas[step];
                     return;
                 }
 
@@ -725,9 +727,11 @@ namespace rhyme
             {
                 if (param.rand == 0 || wa == null)
                 {
+                    // An unshared range follows each value, so the values sit every second float.
+                    int step = (param.rand != 0 && param.rand_share == 0) ? 2 : 1;
                     out_.x = param.datas[0];
-                    out_.y = param.datas[1];
-                    out_.z = param.datas[2];
+                    out_.y = param.datas[step];
+                    out_.z = param.datas[step * 2];
                     return;
                 }
 
@@ -753,9 +757,11 @@ namespace rhyme
                 if (param.rand == 0 || wa == null)
                 {
                     var datas = param.datas;
+                    // An unshared range follows each value, so the values sit every second float.
+                    int step = (param.rand != 0 && param.rand_share == 0) ? 2 : 1;
 
                     for (int i = 0; i < param.value_num; i++)
-                        out_[cur++] = datas[i];
+                        out_[cur++] = datas[i * step];
 
                     return;
                 }
@@ -867,13 +873,19 @@ namespace rhyme
 
         /// <summary>
         /// Reads from the prebuilt work buffer when one was given and rand is set. Otherwise it
-        /// reads only the base keys, so no randomness is applied.
+        /// reads only the base keys, so no randomness is applied; unshared ranges that follow a
+        /// component's keys are stepped over.
         /// </summary>
         public float GetValue()
         {
             if (m_param.rand == 0 || m_rand_work == null)
+            {
                 for (int i = 0; i < m_param.key_num; i++)
                     m_key_values[i] = m_init_work.m_works[m_init_work.m_cur++];
+
+                if (m_param.rand != 0 && m_param.rand_share == 0)
+                    m_init_work.m_cur += m_param.key_num;
+            }
             else
                 for (int i = 0; i < m_param.key_num; i++)
                     m_key_values[i] = m_rand_work.m_works[m_rand_work.m_cur++];

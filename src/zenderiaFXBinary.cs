@@ -88,12 +88,14 @@ namespace rhyme
 				return false;
 			}
 			
-			m_stamp = reader.popUInt();
-			if(m_check_binary && m_stamp <= GetStamp())
+			// The file's stamp is compared with the one already held before it is stored.
+			uint stamp = reader.popUInt();
+			if(m_check_binary && stamp <= GetStamp())
 			{
 				reader.Clear();zenderiaTPool<zenderiaMemReader>.Release(ref reader);
 				return false;
 			}
+			m_stamp = stamp;
 			
 			m_fx_version	= reader.popUInt();
 			m_data_version	= reader.popUInt();

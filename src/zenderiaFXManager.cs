@@ -445,8 +445,10 @@ public class zenderiaFXManager
 		if (EnableMaterialCache && MaterialCache != null) {
 			ms_sb.Length = 0;
 			// Key example: shader "A", texture "t" and queue 3000 give "A:t:3000"; the same triple
-			// shares one material.
+			// shares one material. A texture passed in adds its instance id, so only callers
+			// passing the same texture share.
 			ms_sb.AppendFormat("{0}:{1}:{2}", shader_name, texture_name, redner_queue);
+			if (texture != null) ms_sb.Append(':').Append(texture.GetInstanceID());
 		    key = ms_sb.ToString();
 			
 			// The true argument raises the reference count, so each cache hit needs one matching
@@ -462,8 +464,7 @@ public class zenderiaFXManager
 
 		// Built from GetShader, which can give null if the shader lookup fails.
 		material = new Material(GetShader(shader_name));
-		// A texture passed in overrides the lookup by name, but the cache key still uses only
-		// texture_name.
+		// A texture passed in overrides the lookup by name.
 		if (texture == null) {
 			material.mainTexture = GetTexture(texture_name);
 		} else {

@@ -27,9 +27,10 @@ public class zenderiaFXMaterialCache
 	{
 		CacheData	data = Find(ref name);
 		if (data != null) {
-			// On a duplicate key the stored material is replaced, and the old one is neither
-			// destroyed nor counted down.
+			// On a duplicate key the stored material is replaced and counted anew for the caller
+			// that made it; the old one is neither destroyed nor counted down.
 			data.material = material;
+			data.ref_count = 1;
 			return;
 		}
 		data = zenderiaTPool<CacheData>.Get();

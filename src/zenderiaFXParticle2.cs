@@ -993,9 +993,9 @@ namespace rhyme
 						calc.GetValue(out rnd, param.emit_num, ratio, calc_frame, m_rand);
 						// emit_count of 0 means no cap on the number of emission steps.
 						if (param.emit_count == 0 || m_emit_count < param.emit_count) {
-							// Truncates toward zero; the epsilon lets values stored as exact whole
+							// Truncates toward zero; the small tolerance lets values meant as whole
 							// numbers survive rounding.
-							int emit_num_n = (int)(rnd + float.Epsilon);//表に準拠する
+							int emit_num_n = (int)(rnd + 0.0001f);//表に準拠する
 							++m_emit_count;
 							
 							if (emit_num_n > 0) {
@@ -1051,7 +1051,7 @@ namespace rhyme
 			calc.GetValue(out life, param.life, emit_param.ratio, emit_param.now_frame, m_rand);
 
 			//求めたライフが、経過したフレームより長いときは発生しない
-			if (emit_param.elapsed_frame > life) {
+			if (emit_param.elapsed_frame > life || life == 0) {
 				return;
 			}
 

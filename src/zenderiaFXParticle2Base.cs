@@ -355,7 +355,7 @@ namespace rhyme
 			for ( int i=0, iz=child_objects.Length; i<iz; i += 2 ){
 				var param = child_objects[ i ] as zenderiaFXParticle2ChildParam;
 				var child = child_objects[ i+1 ] as zenderiaFXObject;
-				if ( param != null || child != null ){
+				if ( param != null && child != null ){
 					zenderiaTPool<zenderiaFXParticle2ChildWork>.Get( ref child.m_p2child_work );
 					child.m_p2child_work.SetParam( param, child, null );
 					m_child_samples.Add( child );

@@ -99,7 +99,8 @@ public class zenderiaFXSoundTrigger : zenderiaFXTrigger
 	public override void OnLooped(float loop_start_rate)
 	{
 		// Set just below the loop start so a sound placed exactly at loop_start_rate plays again.
-		m_last_raito	= loop_start_rate - float.Epsilon;
+		// float.Epsilon would be lost in the subtraction, so a small ratio step is taken.
+		m_last_raito	= loop_start_rate - 0.0001f;
 	}
 	
 	// 指定したサウンド情報を元にしてサウンドを再生する.

@@ -441,6 +441,10 @@ namespace rhyme
 
 		public override void ReleasePools()
 		{
+			if( this.m_mesh != null ) {
+				GameObject.Destroy( this.m_mesh );
+				this.m_mesh = null;
+			}
 			if( this.m_mate != null ) {
 				if( zenderiaFXManager.MaterialCache != null ) {
 					zenderiaFXManager.MaterialCache.Release( this.m_mate );

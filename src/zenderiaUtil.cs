@@ -37,11 +37,11 @@ namespace rhyme
             if( f < 0.00001f ) return 0 ;
             if( f > 100000 )
             {
-                // Values over 100000 are first truncated to a whole number and then scaled by
+                // Values over 100000 are first floored to a whole number and then scaled by
                 // 0.00390625 (1/256). Because 1/sqrt(f/256) equals 16/sqrt(f), the last step
                 // multiplies by 0.03125 (0.5/16) instead of 0.5. Example: f = 1000000 becomes
                 // 3906.25, whose inverse root 0.016 divided by 16 is 0.001.
-                f = (int)f ;
+                f = (float)System.Math.Floor( f ) ;
                 f *= 0.00390625f ;
                 uint v = (uint)( (ulong)0xffffffffbe800000 - zenderiaBitKeep.conv( f ) ) >> 1 ;
                 double t = zenderiaBitKeep.conv( v ) ;
@@ -168,7 +168,7 @@ namespace rhyme
             zenderiaSinCos.Get( z, out s, out c ) ;
             // c + c + 2 equals 4 * cos^2(z/2), so the root is 2 * |cos(z/2)| and w becomes
             // |cos(z/2)|. Example: z = 0 gives v = 4, w = 1 and a z component of 0. This branch
-            // covers cos z >= -0.5.
+            // covers cos z >= -0.5; the other takes the root of 2 - 2cos z = 4 * sin^2(z/2).
             float v = c + c + 2 ;
             if( v >= 1 )
             {
@@ -179,7 +179,7 @@ namespace rhyme
             }
             else
             {
-                v = 2 ;
+                v = Sqrt( 2 - c - c ) ;
                 q.z = v * 0.5f ;
                 v = 0.5f / v ;
                 q.w = ( s + s ) * v ;

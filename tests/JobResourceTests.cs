@@ -58,19 +58,25 @@ namespace rhyme.Tests
 		[Fact]
 		public void WithAResourceLoadDelegateNothingPlaysUntilLoadCompleteAndItsTexturesAreUsed()
 		{
-			zenderiaFX.ResourceLoadWork work = null;
-			zenderiaFXManager.ResourceLoadDelegate = w => work = w;
-			var fx = Play(Effect.File(100, 1, r => r.Plug(0, 100, p => p.Sprite(1, 1)), textures: new[] { "by_name" }));
+			var works = new System.Collections.Generic.List<zenderiaFX.ResourceLoadWork>();
+			zenderiaFXManager.ResourceLoadDelegate = w => works.Add(w);
+			byte[] bytes = Effect.File(100, 1, r => r.Plug(0, 100, p => p.Sprite(1, 1)), textures: new[] { "by_name" });
+			var fx = Play(bytes);
+			var other = Play(bytes);
 			Run(3);
 			Assert.True(fx.IsLoading());
 			Assert.Equal(0, Draws);
 			Assert.Equal(0, fx.GetCurFrame());
 
-			work.textures[0] = new Texture { name = "loaded" };
+			// Each load hands in its own texture under the same name; each effect draws with its own.
+			works[0].textures[0] = new Texture { name = "loaded" };
+			works[1].textures[0] = new Texture { name = "other" };
 			fx.ResourceLoadComplete();
+			other.ResourceLoadComplete();
 			Run();
-			Assert.Equal(1, Draws);
+			Assert.Equal(2, Draws);
 			Assert.Equal("loaded", Graphics.DrawCalls[0].material.mainTexture.name);
+			Assert.Equal("other", Graphics.DrawCalls[1].material.mainTexture.name);
 		}
 	}
 }

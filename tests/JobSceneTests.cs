@@ -34,6 +34,42 @@ namespace rhyme.Tests
 			Object.DestroyImmediate(parent);
 		}
 
+		private static GameObject Child(Transform parent, float x, uint target)
+		{
+			var go = new GameObject();
+			go.transform.parent = parent;
+			go.transform.localPosition = new Vector3(x, 0, 0);
+			AddEffect(go, Effect.File(100, 1, r => r.Plug(0, 100), target: target));
+			return go;
+		}
+
+		[Fact]
+		public void UnderAScaledAndTurnedParentTheOffsetAndSizeFollowOnlyWhatTheFlagsSay()
+		{
+			var parent = new GameObject();
+			parent.transform.localScale = new Vector3(2, 2, 2);
+			parent.transform.rotation = new Quaternion(0, Mathf.Sin(Mathf.PI / 4), 0, Mathf.Sin(Mathf.PI / 4));
+			var turns = Child(parent.transform, 1, 0x6);
+			var scales = Child(parent.transform, 1, 0xA);
+			Run();
+			// Both start 2 along -z. Following position and rotation, not scale: the offset turns
+			// with the parent. Following position and scale, not rotation: it keeps its direction.
+			Assert.Equal(-2, turns.transform.position.z, 4);
+			Assert.Equal(-2, scales.transform.position.z, 4);
+			parent.transform.rotation = new Quaternion(0, 1, 0, 0);
+			Run();
+			Assert.Equal(-2, turns.transform.position.x, 4);
+			Assert.Equal(-2, scales.transform.position.z, 4);
+
+			// Back at scale one, the local scale (0.5 under the parent's 2) and offset captured at
+			// the start come back.
+			parent.transform.localScale = Vector3.one;
+			Run();
+			Assert.Equal(0.5f, turns.transform.lossyScale.x, 4);
+			Assert.Equal(-2, turns.transform.position.x, 4);
+			Object.DestroyImmediate(parent);
+		}
+
 		[Fact]
 		public void LoopFoldsBackToItsTopUntilLoopEnd()
 		{

@@ -122,6 +122,29 @@ namespace rhyme.Tests
 			Run();
 			Assert.True(fx.IsScript());
 			Assert.Equal(30, fx.GetEndFrame());
+
+			// A script with no stamp of its own takes any binary with a stamp.
+			zenderiaFXManager.GetBinaryDataDelegate = n => n == "eelBinary/bin_scripted_base64" ? same : null;
+			fx = zenderiaFXManager.Create("scripted_base64");
+			Run();
+			Assert.False(fx.IsScript());
+			Assert.Equal(90, fx.GetEndFrame());
+		}
+
+		// What a generated particle class does with the child records GetParticle hands it.
+		private class ScriptParticle : zenderiaFXParticle2
+		{
+			public ScriptParticle(object[] childs) { P2ChildObject_Script_InitChildSamples(childs); }
+		}
+
+		[Fact]
+		public void ScriptChildPairsWithoutTheirParamOrSampleAreLeftOut()
+		{
+			var p = new ScriptParticle(new object[] {
+				new zenderiaFXParticle2ChildParam(), null,
+				null, new zenderiaFXTrail(),
+				new zenderiaFXParticle2ChildParam(), new zenderiaFXTrail() });
+			Assert.Equal(1, p.m_child_samples.size);
 		}
 	}
 }

@@ -25,6 +25,14 @@ namespace rhyme.Tests
 			Assert.Single(played);
 			Run(12);
 			Assert.Equal(new[] { 7, 7 }, played);
+
+			// A sound right at the loop top plays again when the loop comes back to it.
+			zenderiaFXManager.DeleteAll();
+			played.Clear();
+			effect = Play(Effect.File(30, 1, r => r.Plug(0, 30, p => p.Sound(0, 1)), loop_top: 15, loop_last: 30, flags: 1, sounds: SOUNDS));
+			effect.LoopEnd = false;
+			for (int i = 0; i < 3; i++) PlayerLoop.RunFrame(0.25f);
+			Assert.Equal(new[] { 7, 7 }, played);
 		}
 
 		[Fact]

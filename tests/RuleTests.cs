@@ -70,6 +70,13 @@ namespace rhyme.Tests
 				Assert.InRange(v.y, -3, 7);
 			}
 			Assert.True(moved);
+
+			// Without a work buffer each component skips its own unshared ranges and takes its keys.
+			Vector3 keys, key;
+			calc.GetValue(out keys, Param(r => r.Keyed(0, 2, 3, 1, 0, 0, new byte[3], new float[2], new float[] { 0, 10, 1, 1, 20, 30, 1, 1, 40, 50, 1, 1 })), 0.5f, 0, (zenderiaFX4KeyAnimValue.WorkAccess)null);
+			Assert.Equal(new Vector3(5, 25, 45), keys);
+			calc.GetValue(out key, Param(r => r.Keyed(0, 1, 3, 1, 0, 0, new byte[3], new float[2], new float[] { 1, 9, 2, 9, 3, 9 })), 0, 0, (zenderiaFX4KeyAnimValue.WorkAccess)null);
+			Assert.Equal(new Vector3(1, 2, 3), key);
 		}
 
 		[Fact]
@@ -200,6 +207,18 @@ namespace rhyme.Tests
 			zenderiaUtil.QuaternionRotate(out once, ref x, ref both);
 			Near(twice.z, once.z);
 			Near(twice.y, once.y);
+
+			// A turn about z past 120 degrees, the same either way.
+			Quaternion qz;
+			zenderiaUtil.QuaternionZ(out qz, 2.5f);
+			zenderiaUtil.QuaternionZXY(out qa, 2.5f, 0, 0);
+			zenderiaUtil.QuaternionRotate(out once, ref x, ref qz);
+			zenderiaUtil.QuaternionRotate(out step, ref x, ref qa);
+			Near(step.x, once.x);
+			Near(step.y, once.y);
+
+			// Vectors longer than the int range squared still come out unit length.
+			Near(1, zenderiaUtil.Normalize(new Vector3(50000, 0, 0)).x);
 
 			var planes = new Plane[6];
 			foreach (bool ortho in new[] { false, true }) {

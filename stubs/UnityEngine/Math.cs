@@ -131,8 +131,7 @@ namespace UnityEngine
 			return new Vector3(r.x, r.y, r.z);
 		}
 
-		// The stand-in's transforms need it; the scripts do not call it.
-		internal static Quaternion Inverse(Quaternion q)
+		public static Quaternion Inverse(Quaternion q)
 		{
 			float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
 			if (n == 0) return identity;
