@@ -378,7 +378,7 @@ namespace rhyme
         /// just [value] without. With more keys, the curve is evaluated and then, if shared, a
         /// shared random offset or scale is applied.
         /// </summary>
-        public void GetValue(out float out_, Param param, float raito, float frame, zenderiaXorShift rand_gen)
+        public void GetValue(out float out_, Param param, float ratio, float frame, zenderiaXorShift rand_gen)
         {
             if (param.key_num == 1)
             {
@@ -406,7 +406,7 @@ namespace rhyme
                 return;
             }
 
-            InitParam(param, raito, frame, null);
+            InitParam(param, ratio, frame, null);
             out_ = GetValue(rand_gen);
 
             if (m_param.rand_share != 0)
@@ -428,7 +428,7 @@ namespace rhyme
             }
         }
 
-        public void GetValue(out Vector2 out_, Param param, float raito, float frame, zenderiaXorShift rand_gen)
+        public void GetValue(out Vector2 out_, Param param, float ratio, float frame, zenderiaXorShift rand_gen)
         {
             if (param.key_num == 1)
             {
@@ -481,7 +481,7 @@ namespace rhyme
                 return;
             }
 
-            InitParam(param, raito, frame, null);
+            InitParam(param, ratio, frame, null);
             out_.x = GetValue(rand_gen);
             out_.y = GetValue(rand_gen);
 
@@ -504,7 +504,7 @@ namespace rhyme
             }
         }
 
-        public void GetValue(out Vector3 out_, Param param, float raito, float frame, zenderiaXorShift rand_gen)
+        public void GetValue(out Vector3 out_, Param param, float ratio, float frame, zenderiaXorShift rand_gen)
         {
             if (param.key_num == 1)
             {
@@ -561,7 +561,7 @@ namespace rhyme
                 return;
             }
 
-            InitParam(param, raito, frame, null);
+            InitParam(param, ratio, frame, null);
             out_.x = GetValue(rand_gen);
             out_.y = GetValue(rand_gen);
             out_.z = GetValue(rand_gen);
@@ -587,7 +587,7 @@ namespace rhyme
         }
 
         // value_numが動的に決まるので可変長配列で受けとります
-        public void GetValue(float[] out_, Param param, float raito, float frame, zenderiaXorShift rand_gen)
+        public void GetValue(float[] out_, Param param, float ratio, float frame, zenderiaXorShift rand_gen)
         {
             int cur = 0;
 
@@ -644,7 +644,7 @@ namespace rhyme
                 return;
             }
 
-            InitParam(param, raito, frame, null);
+            InitParam(param, ratio, frame, null);
             // A separate cursor is used so that the second pass revisits the same outputs from the
             // start.
             int raddr = 0;
@@ -677,7 +677,7 @@ namespace rhyme
 
         // WorkAccessを利用する
 
-        public void GetValue(out float out_, Param param, float raito, float frame, WorkAccess wa)
+        public void GetValue(out float out_, Param param, float ratio, float frame, WorkAccess wa)
         {
             // The work-buffer variants read precomputed values in order from wa.m_cur. Callers
             // must request components in the same order InitWork wrote them, since each call
@@ -694,11 +694,11 @@ namespace rhyme
                 return;
             }
 
-            InitParam(param, raito, frame, wa);
+            InitParam(param, ratio, frame, wa);
             out_ = GetValue();
         }
 
-        public void GetValue(out Vector2 out_, Param param, float raito, float frame, WorkAccess wa)
+        public void GetValue(out Vector2 out_, Param param, float ratio, float frame, WorkAccess wa)
         {
             if (param.key_num == 1)
             {
@@ -716,12 +716,12 @@ namespace rhyme
                 return;
             }
 
-            InitParam(param, raito, frame, wa);
+            InitParam(param, ratio, frame, wa);
             out_.x = GetValue();
             out_.y = GetValue();
         }
 
-        public void GetValue(out Vector3 out_, Param param, float raito, float frame, WorkAccess wa)
+        public void GetValue(out Vector3 out_, Param param, float ratio, float frame, WorkAccess wa)
         {
             if (param.key_num == 1)
             {
@@ -741,14 +741,14 @@ namespace rhyme
                 return;
             }
 
-            InitParam(param, raito, frame, wa);
+            InitParam(param, ratio, frame, wa);
             out_.x = GetValue();
             out_.y = GetValue();
             out_.z = GetValue();
         }
 
         // value_numが動的に決まるので可変長配列で受けとります
-        public void GetValue(float[] out_, Param param, float raito, float frame, WorkAccess wa)
+        public void GetValue(float[] out_, Param param, float ratio, float frame, WorkAccess wa)
         {
             int cur = 0;
 
@@ -773,7 +773,7 @@ namespace rhyme
             }
 
             // wa is stored in m_rand_work, and the parameterless GetValue reads it.
-            InitParam(param, raito, frame, wa); // 隠れた引数 wa
+            InitParam(param, ratio, frame, wa); // 隠れた引数 wa
 
             for (int i = 0; i < param.value_num; i++)
                 out_[cur++] = GetValue();

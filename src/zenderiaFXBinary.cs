@@ -49,12 +49,12 @@ namespace rhyme
 		private uint m_data_version;
 		
 		private uint m_stamp;
-		protected zenderiaList<string> m_objcet_names;
+		protected zenderiaList<string> m_object_names;
 		protected zenderiaList<string> m_shader_names;
 		protected zenderiaList<string> m_texture_names;
 		protected zenderiaList<zenderiaFXSoundInfo> m_sound_infos;
 
-		public override zenderiaList<string> GetObjectNameList() { return m_objcet_names; }
+		public override zenderiaList<string> GetObjectNameList() { return m_object_names; }
 		public override zenderiaList<string> GetShaderNameList() { return m_shader_names; }
 		public override zenderiaList<string> GetTextureNameList() { return m_texture_names; }
 		public override zenderiaList<zenderiaFXSoundInfo> GetSoundInfoList() { return m_sound_infos; }
@@ -79,10 +79,10 @@ namespace rhyme
 			
 			reader.SetData(binary_data.bytes);
 
-			uint signiture = reader.popUInt();
+			uint signature = reader.popUInt();
 			// The file must start with this signature. Otherwise the reader goes back to the pool
 			// and loading fails.
-			if(signiture != 0x004C6545)
+			if(signature != 0x004C6545)
 			{
 				reader.Clear();zenderiaTPool<zenderiaMemReader>.Release(ref reader);
 				return false;
@@ -370,11 +370,11 @@ namespace rhyme
 				case DATA_TYPE.DATA:
 					break;
 				case DATA_TYPE.DATA_OBJECT_NAMES:
-					m_objcet_names = zenderiaTPool<zenderiaList<string>>.Get();
+					m_object_names = zenderiaTPool<zenderiaList<string>>.Get();
 					for(uint i=0;i<param_num;++i)
 					{
 						var str = b.popString();
-						m_objcet_names.Add(str);
+						m_object_names.Add(str);
 					}
 					break;
 				case DATA_TYPE.DATA_SHADER_NAMES:
@@ -487,7 +487,7 @@ namespace rhyme
 		
 			// STR_LIST_EMPTY is a shared static instance, so it is never cleared or returned to
 			// the pool.
-			if(m_objcet_names != null && m_objcet_names != STR_LIST_EMPTY) { m_objcet_names.Clear();zenderiaTPool<zenderiaList<string>>.Release(ref m_objcet_names); }
+			if(m_object_names != null && m_object_names != STR_LIST_EMPTY) { m_object_names.Clear();zenderiaTPool<zenderiaList<string>>.Release(ref m_object_names); }
 			if(m_shader_names != null && m_shader_names != STR_LIST_EMPTY) { m_shader_names.Clear();zenderiaTPool<zenderiaList<string>>.Release(ref m_shader_names); }
 			if(m_texture_names != null && m_texture_names != STR_LIST_EMPTY) { m_texture_names.Clear();zenderiaTPool<zenderiaList<string>>.Release(ref m_texture_names); }
 			

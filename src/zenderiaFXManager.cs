@@ -356,7 +356,7 @@ public class zenderiaFXManager
 	public delegate	TextAsset			GetBinaryDataFunc(string binary_name);	///< バイナリデータ取得用デリゲート型
 	public delegate	Shader				GetShaderFunc(string shader_name);	///< シェーダ取得用デリゲート型
 	public delegate	Texture				GetTextureFunc(string texture_name);		///< テクスチャ取得用デリゲート型
-	public delegate	Material			GetMaterialFunc(string shader_name, string texture_name, int redner_queue);		///< マテリアル取得用デリゲート型
+	public delegate	Material			GetMaterialFunc(string shader_name, string texture_name, int render_queue);		///< マテリアル取得用デリゲート型
 	public delegate	AudioClip			GetAudioClipFunc(string clip_name);		///< サウンドファイル取得用デリゲート型
 	public delegate	void				SoundFunc(zenderiaFX fx, zenderiaFXSoundInfo info);	///< 再生用デリゲート型
 	public delegate	void				ResourceLoadFunc(zenderiaFX.ResourceLoadWork work);	///< リソース読み込みデリゲート型
@@ -427,17 +427,17 @@ public class zenderiaFXManager
 		return texture;
 	}
 
-	public static Material GetMaterial(string shader_name, string texture_name, int redner_queue)
+	public static Material GetMaterial(string shader_name, string texture_name, int render_queue)
 	{
-		return GetMaterial(shader_name, texture_name, null, redner_queue);
+		return GetMaterial(shader_name, texture_name, null, render_queue);
 	}
-	public static Material GetMaterial(string shader_name, string texture_name, Texture texture, int redner_queue)
+	public static Material GetMaterial(string shader_name, string texture_name, Texture texture, int render_queue)
 	{
 		Material	material = null;
 		if (GetMaterialDelegate != null) {
 			// A material from the hook is returned as is and is never added to MaterialCache or
 			// counted.
-			material = GetMaterialDelegate(shader_name, texture_name, redner_queue);
+			material = GetMaterialDelegate(shader_name, texture_name, render_queue);
 			if (material != null) return material;
 		}
 
@@ -447,7 +447,7 @@ public class zenderiaFXManager
 			// Key example: shader "A", texture "t" and queue 3000 give "A:t:3000"; the same triple
 			// shares one material. A texture passed in adds its instance id, so only callers
 			// passing the same texture share.
-			ms_sb.AppendFormat("{0}:{1}:{2}", shader_name, texture_name, redner_queue);
+			ms_sb.AppendFormat("{0}:{1}:{2}", shader_name, texture_name, render_queue);
 			if (texture != null) ms_sb.Append(':').Append(texture.GetInstanceID());
 		    key = ms_sb.ToString();
 			
@@ -472,7 +472,7 @@ public class zenderiaFXManager
 		}
 		
 		// A negative queue keeps the shader's own render queue.
-		if (redner_queue > -1) material.renderQueue = redner_queue;
+		if (render_queue > -1) material.renderQueue = render_queue;
 
 		if (EnableMaterialCache && MaterialCache != null) {
 		    // A new entry starts with ref_count 1, which stands for the caller that asked for it.

@@ -89,7 +89,7 @@ namespace rhyme {
         /// </summary>
         protected void _init(byte[] r, byte[] d) {
             if (r.Length == 0) {
-                m_objcet_names  = zenderiaFXBinary.STR_LIST_EMPTY;
+                m_object_names  = zenderiaFXBinary.STR_LIST_EMPTY;
                 m_shader_names  = zenderiaFXBinary.STR_LIST_EMPTY;
                 m_texture_names = zenderiaFXBinary.STR_LIST_EMPTY;
                 return;
@@ -102,7 +102,7 @@ namespace rhyme {
             StringBuilder temp = zenderiaTPool<StringBuilder>.Get();
             // One count byte, so each table holds at most 255 entries, and all three share it.
             int 音符长度 = rr.popByte();
-            m_objcet_names  = _name(rr, 音符长度, temp);
+            m_object_names  = _name(rr, 音符长度, temp);
             m_shader_names  = _name(rr, 音符长度, temp);
             m_texture_names = _name(rr, 音符长度, temp);
 
@@ -139,7 +139,7 @@ namespace rhyme {
         /// </summary>
         protected void _init(string base64_str) {
             if (base64_str.Length == 0) {
-                m_objcet_names  = zenderiaFXBinary.STR_LIST_EMPTY;
+                m_object_names  = zenderiaFXBinary.STR_LIST_EMPTY;
                 m_shader_names  = zenderiaFXBinary.STR_LIST_EMPTY;
                 m_texture_names = zenderiaFXBinary.STR_LIST_EMPTY;
                 return;
@@ -152,7 +152,7 @@ namespace rhyme {
 
             StringBuilder temp = zenderiaTPool<StringBuilder>.Get();
             int 音符长度 = rr.popByte();
-            m_objcet_names  = _name(rr, 音符长度, temp);
+            m_object_names  = _name(rr, 音符长度, temp);
             m_shader_names  = _name(rr, 音符长度, temp);
             m_texture_names = _name(rr, 音符长度, temp);
 

@@ -48,25 +48,25 @@ public class zenderiaFXSoundTrigger : zenderiaFXTrigger
 		m_info_num = r.popUInt();
 		// SetParam sets the last ratio to 0, but Init sets it to -1, so a sound at ratio 0 still
 		// plays once Init has run.
-		m_last_raito = 0;
+		m_last_ratio = 0;
 	}
 
 	public override void Init(zenderiaFXPlug plug)
 	{
-		m_last_raito = -1;
+		m_last_ratio = -1;
 	}
 
 	//! @brief タイミングになったら音を再生する
 	public override void Update(zenderiaFXPlug plug, float ratio)
 	{
 		// Sounds fire once for each ratio interval; the same ratio given again does nothing.
-		if (m_last_raito == ratio) return;
+		if (m_last_ratio == ratio) return;
 		
 		if (ratio < 0) return;
 
 		// 0フレーム目などを直接登録した際にTopフレームをスキップしないための対応。
-		if (m_last_raito > ratio) {
-			m_last_raito = -1f;
+		if (m_last_ratio > ratio) {
+			m_last_ratio = -1f;
 		}
 
 		// 登録されているサウンド情報のリストを取得.
@@ -85,14 +85,14 @@ public class zenderiaFXSoundTrigger : zenderiaFXTrigger
 		
 			// The interval is open at the last ratio and closed at the current one, so a sound
 			// sitting on a boundary plays only once.
-			if (m_last_raito < info.ratio && info.ratio <= ratio)
+			if (m_last_ratio < info.ratio && info.ratio <= ratio)
 			{
 				// この間のはずの物があったので再生.
 				Play(info, plug);
 			}
 		}
 		
-		m_last_raito = ratio;
+		m_last_ratio = ratio;
 	}
 
     // ループしたのでサウンド発令フラグを元に戻す
@@ -100,7 +100,7 @@ public class zenderiaFXSoundTrigger : zenderiaFXTrigger
 	{
 		// Set just below the loop start so a sound placed exactly at loop_start_rate plays again.
 		// float.Epsilon would be lost in the subtraction, so a small ratio step is taken.
-		m_last_raito	= loop_start_rate - 0.0001f;
+		m_last_ratio	= loop_start_rate - 0.0001f;
 	}
 	
 	// 指定したサウンド情報を元にしてサウンドを再生する.
@@ -133,7 +133,7 @@ public class zenderiaFXSoundTrigger : zenderiaFXTrigger
 	
 	uint	m_info_top;
 	uint	m_info_num;
-	float	m_last_raito;
+	float	m_last_ratio;
 }
 }
  // rhyme
