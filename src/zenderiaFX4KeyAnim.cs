@@ -390,17 +390,17 @@ namespace rhyme
 
                 var datas = param.datas;
 
-                float rand__ = datas[1];
+                float rand = datas[1];
 
                 if (param.rand_ratio == 0)
                 {
                     // 加算
-                    out_ = datas[0] + rand_gen.GetFloatSymmetry(rand__);
+                    out_ = datas[0] + rand_gen.GetFloatSymmetry(rand);
                 }
                 else
                 {
                     // 乗算
-                    out_ = datas[0] * (1f - rand_gen.GetFloat(rand__));
+                    out_ = datas[0] * (1f - rand_gen.GetFloat(rand));
                 }
 
                 return;
@@ -413,17 +413,17 @@ namespace rhyme
             {
                 // When shared, the random range is itself a keyed curve that follows the
                 // components, so it must be read after them.
-                float rand__ = GetValue(rand_gen);
+                float rand = GetValue(rand_gen);
 
                 if (m_param.rand_ratio == 0)
                 {
                     // 加算
-                    out_ += rand_gen.GetFloatSymmetry(rand__);
+                    out_ += rand_gen.GetFloatSymmetry(rand);
                 }
                 else
                 {
                     // 乗算
-                    out_ *= (1f - rand_gen.GetFloat(rand__));
+                    out_ *= (1f - rand_gen.GetFloat(rand));
                 }
             }
         }
@@ -460,21 +460,21 @@ namespace rhyme
                 {
                     // With a shared rand and a single key, the layout is [x, y, range]. Unshared,
                     // it is [x, range, y, range].
-                    float rand__ = datas[2];
+                    float rand = datas[2];
 
                     if (param.rand_ratio == 0)
                     {
                         // 加算
-                        rand__ = rand_gen.GetFloatSymmetry(rand__);
-                        out_.x = datas[0] + rand__;
-                        out_.y = datas[1] + rand__;
+                        rand = rand_gen.GetFloatSymmetry(rand);
+                        out_.x = datas[0] + rand;
+                        out_.y = datas[1] + rand;
                     }
                     else
                     {
                         // 乗算
-                        rand__ = 1f - rand_gen.GetFloat(rand__);
-                        out_.x = datas[0] * rand__;
-                        out_.y = datas[1] * rand__;
+                        rand = 1f - rand_gen.GetFloat(rand);
+                        out_.x = datas[0] * rand;
+                        out_.y = datas[1] * rand;
                     }
                 }
 
@@ -487,19 +487,19 @@ namespace rhyme
 
             if (m_param.rand_share != 0)
             {
-                float rand__ = GetValue(rand_gen);
+                float rand = GetValue(rand_gen);
 
                 if (m_param.rand_ratio == 0)
                 {
                     // 加算
-                    rand__ = rand_gen.GetFloatSymmetry(rand__);
-                    out_.x += rand__;
-                    out_.y += rand__;
+                    rand = rand_gen.GetFloatSymmetry(rand);
+                    out_.x += rand;
+                    out_.y += rand;
                 }
                 else
                 {
                     // 乗算
-                    out_ *= (1f - rand_gen.GetFloat(rand__));
+                    out_ *= (1f - rand_gen.GetFloat(rand));
                 }
             }
         }
@@ -538,23 +538,23 @@ namespace rhyme
                 else
                 {
                     // The shared layout is [x, y, z, range].
-                    float rand__ = datas[3];
+                    float rand = datas[3];
 
                     if (param.rand_ratio == 0)
                     {
                         // 加算
-                        rand__ = rand_gen.GetFloatSymmetry(rand__);
-                        out_.x = datas[0] + rand__;
-                        out_.y = datas[1] + rand__;
-                        out_.z = datas[2] + rand__;
+                        rand = rand_gen.GetFloatSymmetry(rand);
+                        out_.x = datas[0] + rand;
+                        out_.y = datas[1] + rand;
+                        out_.z = datas[2] + rand;
                     }
                     else
                     {
                         // 乗算
-                        rand__ = 1f - rand_gen.GetFloat(rand__);
-                        out_.x = datas[0] * rand__;
-                        out_.y = datas[1] * rand__;
-                        out_.z = datas[2] * rand__;
+                        rand = 1f - rand_gen.GetFloat(rand);
+                        out_.x = datas[0] * rand;
+                        out_.y = datas[1] * rand;
+                        out_.z = datas[2] * rand;
                     }
                 }
 
@@ -568,20 +568,20 @@ namespace rhyme
 
             if (m_param.rand_share != 0)
             {
-                float rand__ = GetValue(rand_gen);
+                float rand = GetValue(rand_gen);
 
                 if (m_param.rand_ratio == 0)
                 {
                     // 加算
-                    rand__ = rand_gen.GetFloatSymmetry(rand__);
-                    out_.x += rand__;
-                    out_.y += rand__;
-                    out_.z += rand__;
+                    rand = rand_gen.GetFloatSymmetry(rand);
+                    out_.x += rand;
+                    out_.y += rand;
+                    out_.z += rand;
                 }
                 else
                 {
                     // 乗算
-                    out_ *= (1f - rand_gen.GetFloat(rand__));
+                    out_ *= (1f - rand_gen.GetFloat(rand));
                 }
             }
         }
@@ -621,23 +621,23 @@ namespace rhyme
                 else
                 {
                     // The shared range follows the value_num base values.
-                    float rand__ = datas[param.value_num];
+                    float rand = datas[param.value_num];
 
                     if (param.rand_ratio == 0)
                     {
                         // 加算
-                        rand__ = rand_gen.GetFloatSymmetry(rand__);
+                        rand = rand_gen.GetFloatSymmetry(rand);
 
                         for (int i = 0; i < param.value_num; i++)
-                            out_[cur++] = datas[i] + rand__;
+                            out_[cur++] = datas[i] + rand;
                     }
                     else
                     {
                         // 乗算
-                        rand__ = 1f - rand_gen.GetFloat(rand__);
+                        rand = 1f - rand_gen.GetFloat(rand);
 
                         for (int i = 0; i < param.value_num; i++)
-                            out_[cur++] = datas[i] * rand__;
+                            out_[cur++] = datas[i] * rand;
                     }
                 }
 
@@ -654,23 +654,23 @@ namespace rhyme
 
             if (m_param.rand_share != 0)
             {
-                float rand__ = GetValue(rand_gen);
+                float rand = GetValue(rand_gen);
 
                 if (m_param.rand_ratio == 0)
                 {
                     // 加算
-                    rand__ = rand_gen.GetFloatSymmetry(rand__);
+                    rand = rand_gen.GetFloatSymmetry(rand);
 
                     for (int i = 0; i < param.value_num; i++)
-                        out_[raddr++] += rand__;
+                        out_[raddr++] += rand;
                 }
                 else
                 {
                     // 乗算
-                    rand__ = (1f - rand_gen.GetFloat(rand__));
+                    rand = (1f - rand_gen.GetFloat(rand));
 
                     for (int i = 0; i < param.value_num; i++)
-                        out_[raddr++] *= rand__;
+                        out_[raddr++] *= rand;
                 }
             }
         }

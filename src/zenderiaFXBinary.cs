@@ -132,21 +132,21 @@ namespace rhyme
 			m_loop_top_frame	= b.popInt();
 			m_loop_last_frame	= b.popInt();
 			
-			uint pattern = b.popUInt();
+			uint flags = b.popUInt();
 			// Bit 0 is loop and bit 1 waits for the plugs to end.
-			m_loop			= (pattern & (uint)FX_FLAG.LOOP)!=0;
-			m_plug_end_wait	= (pattern & (uint)FX_FLAG.PLUGEND_WAIT)!=0;
+			m_loop			= (flags & (uint)FX_FLAG.LOOP)!=0;
+			m_plug_end_wait	= (flags & (uint)FX_FLAG.PLUGEND_WAIT)!=0;
 
 			m_cull_pos.x = b.popFloat();
 			m_cull_pos.y = b.popFloat();
 			m_cull_pos.z = b.popFloat();
 			m_cull_radius	= b.popFloat();
 
-			pattern = b.popUInt();
+			flags = b.popUInt();
 			// Bit 0 is not tested. Only bits 1 to 3 select which target transforms are extended.
-			m_extend_pos	= (pattern & (uint)TARGET_FLAG.EXTEND_POS)!=0;
-			m_extend_rot	= (pattern & (uint)TARGET_FLAG.EXTEND_ROT)!=0;
-			m_extend_scale	= (pattern & (uint)TARGET_FLAG.EXTEND_SCALE)!=0;
+			m_extend_pos	= (flags & (uint)TARGET_FLAG.EXTEND_POS)!=0;
+			m_extend_rot	= (flags & (uint)TARGET_FLAG.EXTEND_ROT)!=0;
+			m_extend_scale	= (flags & (uint)TARGET_FLAG.EXTEND_SCALE)!=0;
 			m_render_queue	= b.popInt();
 			// Six bytes are skipped, then a ushort gives the top-level plug count. A count of zero
 			// returns null.

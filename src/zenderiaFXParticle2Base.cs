@@ -567,10 +567,10 @@ namespace rhyme
 				child.m_fx			= m_fx;
 				child.CSI( num );
 
-				var patc = child as zenderiaFXParticle2Base;
-				if ( patc != null ){
-					if ( patc.m_child_samples != null ){
-						InitSamples( patc.m_child_samples, num * (int)patc.GetMaxPtclNum() );
+				var p2 = child as zenderiaFXParticle2Base;
+				if ( p2 != null ){
+					if ( p2.m_child_samples != null ){
+						InitSamples( p2.m_child_samples, num * (int)p2.GetMaxPtclNum() );
 					}
 				}
 			}
@@ -585,10 +585,10 @@ namespace rhyme
 				var child = samples[i];
 				child.CSU();
 
-				var patc = child as zenderiaFXParticle2Base;
-				if ( patc != null ){
-					if ( patc.m_child_samples != null ){
-						UpdateSamples( patc.m_child_samples );
+				var p2 = child as zenderiaFXParticle2Base;
+				if ( p2 != null ){
+					if ( p2.m_child_samples != null ){
+						UpdateSamples( p2.m_child_samples );
 					}
 				}
 			}
@@ -607,19 +607,19 @@ namespace rhyme
 				var child = samples[i];
 				child.m_fx = m_fx;
 
-				var patc = child as zenderiaFXParticle2Base;
-				if ( patc == null ){
+				var p2 = child as zenderiaFXParticle2Base;
+				if ( p2 == null ){
 					child.CSA();
 				}else{
-					if ( patc.m_child_samples == null ){
+					if ( p2.m_child_samples == null ){
 						child.CSA();
 					}else{
-						if ( patc.GetDrawChildBeforeFlag() == true ){
-							DrawSamples( patc.m_child_samples );
+						if ( p2.GetDrawChildBeforeFlag() == true ){
+							DrawSamples( p2.m_child_samples );
 							child.CSA();
 						}else{
 							child.CSA();
-							DrawSamples( patc.m_child_samples );
+							DrawSamples( p2.m_child_samples );
 						}
 					}
 				}

@@ -101,10 +101,10 @@ namespace rhyme {
 
             StringBuilder temp = zenderiaTPool<StringBuilder>.Get();
             // One count byte, so each table holds at most 255 entries, and all three share it.
-            int 音符长度 = rr.popByte();
-            m_object_names  = _name(rr, 音符长度, temp);
-            m_shader_names  = _name(rr, 音符长度, temp);
-            m_texture_names = _name(rr, 音符长度, temp);
+            int name_num = rr.popByte();
+            m_object_names  = _name(rr, name_num, temp);
+            m_shader_names  = _name(rr, name_num, temp);
+            m_texture_names = _name(rr, name_num, temp);
 
             temp.Length = 0;
             zenderiaTPool<StringBuilder>.Release(ref temp);
@@ -151,10 +151,10 @@ namespace rhyme {
             rr.SetData(a);
 
             StringBuilder temp = zenderiaTPool<StringBuilder>.Get();
-            int 音符长度 = rr.popByte();
-            m_object_names  = _name(rr, 音符长度, temp);
-            m_shader_names  = _name(rr, 音符长度, temp);
-            m_texture_names = _name(rr, 音符长度, temp);
+            int name_num = rr.popByte();
+            m_object_names  = _name(rr, name_num, temp);
+            m_shader_names  = _name(rr, name_num, temp);
+            m_texture_names = _name(rr, name_num, temp);
 
             temp.Length = 0;
             zenderiaTPool<StringBuilder>.Release(ref temp);
