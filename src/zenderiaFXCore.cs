@@ -349,9 +349,9 @@ namespace rhyme
 			{
 				m_param += up.pos;
 				// Speed and accel are multiplied by the average of the three scale components.
-				float invScale = ( up.scale.x + up.scale.y + up.scale.z ) * 0.33333334f;
-				m_work_speed *= invScale;
-				m_work_accel *= invScale;
+				float average_scale = ( up.scale.x + up.scale.y + up.scale.z ) * 0.33333334f;
+				m_work_speed *= average_scale;
+				m_work_accel *= average_scale;
 			}
 			else
 			{

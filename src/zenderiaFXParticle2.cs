@@ -989,13 +989,13 @@ namespace rhyme
 						
 						float ratio			= calc_frame/cycle;
 						
-						float rnd;
-						calc.GetValue(out rnd, param.emit_num, ratio, calc_frame, m_rand);
+						float emit_num;
+						calc.GetValue(out emit_num, param.emit_num, ratio, calc_frame, m_rand);
 						// emit_count of 0 means no cap on the number of emission steps.
 						if (param.emit_count == 0 || m_emit_count < param.emit_count) {
 							// Truncates toward zero; the small tolerance lets values meant as whole
 							// numbers survive rounding.
-							int emit_num_n = (int)(rnd + 0.0001f);//表に準拠する
+							int emit_num_n = (int)(emit_num + 0.0001f);//表に準拠する
 							++m_emit_count;
 							
 							if (emit_num_n > 0) {
@@ -1518,7 +1518,7 @@ namespace rhyme
 
 			// True for NORMAL and BILLBOARD_YAXIS; only those get the owner rotation folded into
 			// rev_rot.
-			bool					is_flags_is_nodraw = (draw_bb == false) && (draw_bb_dir == false);
+			bool					is_mul_owner_rot = (draw_bb == false) && (draw_bb_dir == false);
 
 			//！uv変化パターン４種類
 			//左上下
@@ -1598,9 +1598,9 @@ namespace rhyme
 			Vector3									os_scale	= new Vector3(0,0,0);
 
 			//ビルボード用の一次元
-			Vector3			_pos_rate = new Vector3(1.0f, 1.0f, 1.0f);
-			Vector3			_rot_rate = new Vector3(1.0f, 1.0f, 1.0f);
-			Vector3			_cam_pos = new Vector3(0,0,0);
+			Vector3			vx = new Vector3(1.0f, 1.0f, 1.0f);
+			Vector3			vy = new Vector3(1.0f, 1.0f, 1.0f);
+			Vector3			rel_pos = new Vector3(0,0,0);
 
 			//パーティクルをループ
 			for (int bi = 0, bi_max = m_works.size; bi < bi_max; ++bi) {
@@ -1905,7 +1905,7 @@ namespace rhyme
 								p_rot		= rot;
 								
 								//ビルボード系は式を変える
-								if (is_flags_is_nodraw)
+								if (is_mul_owner_rot)
 									zenderiaUtil.QuaternionMul(ref rev_rot, ref p_rot);
 							} else {
 								p_rot		= ptcl.base_rot;
@@ -1953,14 +1953,14 @@ namespace rhyme
 										
 										//開始条件を満たしているか？
 										if ( force_calc_start <= force_apply_param.frame ) {
-											float ftmp		= force.GetEndFrame();
+											float force_calc_end		= force.GetEndFrame();
 											
 											//計算中かどうか
-											if ((force_apply_param.frame < ftmp) || (ftmp == 0)) {
+											if ((force_apply_param.frame < force_calc_end) || (force_calc_end == 0)) {
 												//計算中の場合は、開始フレームへのオフセットを計算
 												force_apply_param.frame -= force_calc_start;
 											} else { //計算終了状態の条件になる
-												force_apply_param.frame = ftmp - force_calc_start;
+												force_apply_param.frame = force_calc_end - force_calc_start;
 											}
 
 											force.Apply(force_apply_param);
@@ -1994,61 +1994,61 @@ namespace rhyme
 									//ビルボード方式で大きく異なる
 									if (draw_bb != false) {
 										zenderiaUtil.QuaternionMul(ref rev_rot, ref camera_rot);
-										zenderiaUtil.QuaternionRightUp(out _pos_rate, out _rot_rate, ref rev_rot );
+										zenderiaUtil.QuaternionRightUp(out vx, out vy, ref rev_rot );
 										
 									} else {
 										if (draw_bb_dir != false) {
 											//移動方向に正対
-											_cam_pos = p_pos;
+											rel_pos = p_pos;
 											if (flags_extend) {
-												_cam_pos.x -= pos.x;
-												_cam_pos.y -= pos.y;
-												_cam_pos.z -= pos.z;
+												rel_pos.x -= pos.x;
+												rel_pos.y -= pos.y;
+												rel_pos.z -= pos.z;
 											}
 
 											
 											//移動方向データ生成
 											if (acs.m_works[acs.m_cur] == float.MaxValue) {
-												acs.m_works.buffer[acs.m_cur]	= _cam_pos.x;
-												acs.m_works.buffer[acs.m_cur+1]	= _cam_pos.y;
-												acs.m_works.buffer[acs.m_cur+2]	= _cam_pos.z;
+												acs.m_works.buffer[acs.m_cur]	= rel_pos.x;
+												acs.m_works.buffer[acs.m_cur+1]	= rel_pos.y;
+												acs.m_works.buffer[acs.m_cur+2]	= rel_pos.z;
 
 												//最初は向きが決まらない
 												has_dir = false;
 											} else if (update_render) {
-												_rot_rate.x = _cam_pos.x - acs.m_works[acs.m_cur];
-												_rot_rate.y = _cam_pos.y - acs.m_works[acs.m_cur+1];
-												_rot_rate.z = _cam_pos.z - acs.m_works[acs.m_cur+2];
+												vy.x = rel_pos.x - acs.m_works[acs.m_cur];
+												vy.y = rel_pos.y - acs.m_works[acs.m_cur+1];
+												vy.z = rel_pos.z - acs.m_works[acs.m_cur+2];
 												
 												//0ベクトルになったらセーブしない
-												float prev_ax = _rot_rate.x * _rot_rate.x + _rot_rate.y * _rot_rate.y + _rot_rate.z * _rot_rate.z;
+												float dir_sq_len = vy.x * vy.x + vy.y * vy.y + vy.z * vy.z;
 												// Too small a movement keeps the previous direction
 												// instead of normalising a near-zero vector.
-												if (prev_ax > Mathf.Epsilon) {
-													_rot_rate *= 1.0f/zenderiaUtil.Sqrt(prev_ax);
+												if (dir_sq_len > Mathf.Epsilon) {
+													vy *= 1.0f/zenderiaUtil.Sqrt(dir_sq_len);
 													
 													//次フレーム
-													acs.m_works.buffer[acs.m_cur]	= _cam_pos.x;
-													acs.m_works.buffer[acs.m_cur+1]	= _cam_pos.y;
-													acs.m_works.buffer[acs.m_cur+2]	= _cam_pos.z;
-													acs.m_works.buffer[acs.m_cur+3]	= _rot_rate.x;
-													acs.m_works.buffer[acs.m_cur+4]	= _rot_rate.y;
-													acs.m_works.buffer[acs.m_cur+5]	= _rot_rate.z;
+													acs.m_works.buffer[acs.m_cur]	= rel_pos.x;
+													acs.m_works.buffer[acs.m_cur+1]	= rel_pos.y;
+													acs.m_works.buffer[acs.m_cur+2]	= rel_pos.z;
+													acs.m_works.buffer[acs.m_cur+3]	= vy.x;
+													acs.m_works.buffer[acs.m_cur+4]	= vy.y;
+													acs.m_works.buffer[acs.m_cur+5]	= vy.z;
 												} else {
 													//前の向きを利用する
 													if (acs.m_works[acs.m_cur+3] != float.MaxValue) {
-														_rot_rate.x = acs.m_works[acs.m_cur+3];
-														_rot_rate.y = acs.m_works[acs.m_cur+4];
-														_rot_rate.z = acs.m_works[acs.m_cur+5];
+														vy.x = acs.m_works[acs.m_cur+3];
+														vy.y = acs.m_works[acs.m_cur+4];
+														vy.z = acs.m_works[acs.m_cur+5];
 													} else {
 														has_dir = false;
 													}
 												}
 											} else {
 												if (acs.m_works[acs.m_cur+3] != float.MaxValue) {
-													_rot_rate.x = acs.m_works[acs.m_cur+3];
-													_rot_rate.y = acs.m_works[acs.m_cur+4];
-													_rot_rate.z = acs.m_works[acs.m_cur+5];
+													vy.x = acs.m_works[acs.m_cur+3];
+													vy.y = acs.m_works[acs.m_cur+4];
+													vy.z = acs.m_works[acs.m_cur+5];
 												} else {
 													has_dir = false;
 												}
@@ -2056,37 +2056,37 @@ namespace rhyme
 											
 											if (has_dir) {
 												//真ではない場合はどうにもならない...
-												if (_rot_rate.x == 0.0f && _rot_rate.y == 0.0f && _rot_rate.z == 0.0f) {
-													_pos_rate = camera_right;
+												if (vy.x == 0.0f && vy.y == 0.0f && vy.z == 0.0f) {
+													vx = camera_right;
 												} else {
 													float t0 = camera_pos.x - p_pos.x;
 													float t1 = camera_pos.y - p_pos.y;
 													float t2 = camera_pos.z - p_pos.z;
 													
-													_pos_rate.x = (_rot_rate.y * t2) - (t1 * _rot_rate.z);
-													_pos_rate.y = (_rot_rate.z * t0) - (t2 * _rot_rate.x);
-													_pos_rate.z = (_rot_rate.x * t1) - (t0 * _rot_rate.y);
+													vx.x = (vy.y * t2) - (t1 * vy.z);
+													vx.y = (vy.z * t0) - (t2 * vy.x);
+													vx.z = (vy.x * t1) - (t0 * vy.y);
 													
 													//単位ベクトル化
-													_pos_rate = zenderiaUtil.Normalize( _pos_rate);
+													vx = zenderiaUtil.Normalize( vx);
 												}
 											}
 										} else { //Y軸固定
 											
 											//Y軸に正対するように回転を制限
-											zenderiaUtil.QuaternionUp(out _rot_rate, ref rev_rot);
+											zenderiaUtil.QuaternionUp(out vy, ref rev_rot);
 											
 											//カメラから自身へのベクトルを算出
 											float calc_x = p_pos.x - camera_pos.x;
 											float calc_y = p_pos.y - camera_pos.y;
 											float calc_z = p_pos.z - camera_pos.z;
 											//ビルボードしない時の軸を換算する
-											_pos_rate.x = (_rot_rate.y * calc_z) - (calc_y * _rot_rate.z);
-											_pos_rate.y = (_rot_rate.z * calc_x) - (calc_z * _rot_rate.x);
-											_pos_rate.z = (_rot_rate.x * calc_y) - (calc_x * _rot_rate.y);
+											vx.x = (vy.y * calc_z) - (calc_y * vy.z);
+											vx.y = (vy.z * calc_x) - (calc_z * vy.x);
+											vx.z = (vy.x * calc_y) - (calc_x * vy.y);
 											
 											//単位ベクトル化
-											_pos_rate = zenderiaUtil.Normalize( _pos_rate);
+											vx = zenderiaUtil.Normalize( vx);
 										}
 
 										//子に渡す回転
@@ -2094,61 +2094,61 @@ namespace rhyme
 											// Only child effects use this frame, so it is built
 											// only when children exist.
 											rev_rot.SetLookRotation(
-												Vector3.Cross(_pos_rate, _rot_rate),
-												_rot_rate);
+												Vector3.Cross(vx, vy),
+												vy);
 										}
 									}
 									
 								} else {//掛け算するごとに正規化しないとおかしくなるため一度セットアップ
-									zenderiaUtil.QuaternionRightUp(out _pos_rate, out _rot_rate, ref rev_rot);
+									zenderiaUtil.QuaternionRightUp(out vx, out vy, ref rev_rot);
 								}
 								
 								if (has_dir && is_enable) {
 									//原点をずらす
 									if (pivot.x != 0) {
 										float scale_bw = pivot.x*os_scale.x;
-										end_pos.x += _pos_rate.x * scale_bw;
-										end_pos.y += _pos_rate.y * scale_bw;
-										end_pos.z += _pos_rate.z * scale_bw;
+										end_pos.x += vx.x * scale_bw;
+										end_pos.y += vx.y * scale_bw;
+										end_pos.z += vx.z * scale_bw;
 									}
 									
 									if (pivot.y != 0) {
 										float scale_bh = pivot.y*os_scale.y;
-										end_pos.x += _rot_rate.x * scale_bh;
-										end_pos.y += _rot_rate.y * scale_bh;
-										end_pos.z += _rot_rate.z * scale_bh;
+										end_pos.x += vy.x * scale_bh;
+										end_pos.y += vy.y * scale_bh;
+										end_pos.z += vy.z * scale_bh;
 									}
 
 									//大きさを掛ける
-									_pos_rate.x = _pos_rate.x * os_scale.x;
-									_pos_rate.y = _pos_rate.y * os_scale.x;
-									_pos_rate.z = _pos_rate.z * os_scale.x;
-									_rot_rate.x = _rot_rate.x * os_scale.y;
-									_rot_rate.y = _rot_rate.y * os_scale.y;
-									_rot_rate.z = _rot_rate.z * os_scale.y;
+									vx.x = vx.x * os_scale.x;
+									vx.y = vx.y * os_scale.x;
+									vx.z = vx.z * os_scale.x;
+									vy.x = vy.x * os_scale.y;
+									vy.y = vy.y * os_scale.y;
+									vy.z = vy.z * os_scale.y;
 
 									//描画原点からの相対座標
 									end_pos -= work_pos;
 
 									//左上
-									vert_left_top.x 	= end_pos.x - _pos_rate.x + _rot_rate.x;
-									vert_left_top.y 	= end_pos.y - _pos_rate.y + _rot_rate.y;
-									vert_left_top.z 	= end_pos.z - _pos_rate.z + _rot_rate.z;
+									vert_left_top.x 	= end_pos.x - vx.x + vy.x;
+									vert_left_top.y 	= end_pos.y - vx.y + vy.y;
+									vert_left_top.z 	= end_pos.z - vx.z + vy.z;
 
 									//右上
-									vert_right_top.x 	= end_pos.x + _pos_rate.x + _rot_rate.x;
-									vert_right_top.y 	= end_pos.y + _pos_rate.y + _rot_rate.y;
-									vert_right_top.z 	= end_pos.z + _pos_rate.z + _rot_rate.z;
+									vert_right_top.x 	= end_pos.x + vx.x + vy.x;
+									vert_right_top.y 	= end_pos.y + vx.y + vy.y;
+									vert_right_top.z 	= end_pos.z + vx.z + vy.z;
 
 									//右下
-									vert_right_bottom.x = end_pos.x + _pos_rate.x - _rot_rate.x;
-									vert_right_bottom.y = end_pos.y + _pos_rate.y - _rot_rate.y;
-									vert_right_bottom.z = end_pos.z + _pos_rate.z - _rot_rate.z;
+									vert_right_bottom.x = end_pos.x + vx.x - vy.x;
+									vert_right_bottom.y = end_pos.y + vx.y - vy.y;
+									vert_right_bottom.z = end_pos.z + vx.z - vy.z;
 
 									//左下
-									vert_left_bottom.x 	= end_pos.x - _pos_rate.x - _rot_rate.x;
-									vert_left_bottom.y 	= end_pos.y - _pos_rate.y - _rot_rate.y;
-									vert_left_bottom.z 	= end_pos.z - _pos_rate.z - _rot_rate.z;
+									vert_left_bottom.x 	= end_pos.x - vx.x - vy.x;
+									vert_left_bottom.y 	= end_pos.y - vx.y - vy.y;
+									vert_left_bottom.z 	= end_pos.z - vx.z - vy.z;
 									
 									// The shared child mesh grows when this instance runs past the
 									// parent sample's capacity.
@@ -2197,8 +2197,8 @@ namespace rhyme
 										//子連動が作られていない場合
 										if (own_child == null) {
 											zenderiaFXObject emit_child		= m_child_samples[ei];
-											zenderiaFXParticle2ChildWork child_param	= emit_child.m_p2child_work;
-											zenderiaFXParticle2ChildParam child_init_param= child_param.param;
+											zenderiaFXParticle2ChildWork child_work	= emit_child.m_p2child_work;
+											zenderiaFXParticle2ChildParam child_init_param= child_work.param;
 											
 											// Children appear once the particle's life ratio
 											// reaches their start.
@@ -2223,8 +2223,8 @@ namespace rhyme
 											zenderiaFXObject own_c			= (zenderiaFXObject)own_child;
 											
 											zenderiaFXParticle2ChildPlug c_plug	= own_c.m_p2child_plug;
-											zenderiaFXParticle2ChildWork c_cur	= own_c.m_p2child_work;
-											uint flags =	c_cur.param.flags;
+											zenderiaFXParticle2ChildWork c_work	= own_c.m_p2child_work;
+											uint flags =	c_work.param.flags;
 											if ( (flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_ALPHA) != 0) { //透明度
 												c_plug.color.a			= calc_color.a;
 											}
@@ -2235,14 +2235,14 @@ namespace rhyme
 											}
 											if ((flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_ROT) != 0) {
 												//回転
-												if (c_cur.is_rot_identity) {
+												if (c_work.is_rot_identity) {
 													c_plug.rot					= rev_rot;
 												} else {
-													c_plug.rot		= c_cur.rot;
+													c_plug.rot		= c_work.rot;
 													zenderiaUtil.QuaternionMul(ref c_plug.rot, ref rev_rot);
 												}
-											} else if (!c_cur.is_rot_identity) {
-												c_plug.rot					= c_cur.rot;
+											} else if (!c_work.is_rot_identity) {
+												c_plug.rot					= c_work.rot;
 											}
 											
 											if ((flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_SCALE) != 0) { //スケール
@@ -2255,7 +2255,7 @@ namespace rhyme
 											if (ptcl.child_objects[ei] != zenderiaFXObjectBase.INVALID) {
 												//ライフ
 												if (own_child.CUD(elapsed_frame)) {
-													c_plug.enable		= param_frame_ratio <= c_cur.param.end;
+													c_plug.enable		= param_frame_ratio <= c_work.param.end;
 													own_child.CA();
 												} else {//ライフ管理を預かる
 													// A finished child is handed to the root list so it

@@ -477,11 +477,11 @@ namespace rhyme
         {
             // Dividing distance by the same length as the normal leaves the plane unchanged and
             // makes distances come out in world units.
-            float magnitude = 1.0f / (float)System.Math.Sqrt( x * x + y * y + z * z ) ;
+            float inv_magnitude = 1.0f / (float)System.Math.Sqrt( x * x + y * y + z * z ) ;
 
             // 平面の法線ベクトルを正規化する
-            plane.normal = new UnityEngine.Vector3( x * magnitude, y * magnitude, z * magnitude ) ;
-            plane.distance = distance * magnitude ;
+            plane.normal = new UnityEngine.Vector3( x * inv_magnitude, y * inv_magnitude, z * inv_magnitude ) ;
+            plane.distance = distance * inv_magnitude ;
         }
     }
 }
