@@ -682,18 +682,14 @@ namespace rhyme
 			{
 				if( m_extend_pos == false )
 				{
-					Vector3 t_pos = _transform.position;
-
-					if( t_pos.Equals( m_init_pos ) == false )
+					if( _transform.position.Equals( m_init_pos ) == false )
 					{
 						_transform.position = m_init_pos;
 					}
 
 					if( m_extend_rot == false )
 					{
-						Quaternion t_rot = _transform.rotation;
-
-						if( t_rot.Equals( m_init_rot ) == false )
+						if( _transform.rotation.Equals( m_init_rot ) == false )
 						{
 							_transform.rotation = m_init_rot;
 						}
@@ -703,9 +699,7 @@ namespace rhyme
 				{
 					if( m_extend_rot == false )
 					{
-						Quaternion t_rot = _transform.rotation;
-
-						if( t_rot.Equals( m_init_rot ) == false )
+						if( _transform.rotation.Equals( m_init_rot ) == false )
 						{
 							_transform.rotation = m_init_rot;
 

@@ -128,7 +128,7 @@ namespace rhyme
 
 		protected zenderiaList<zenderiaFXPlug> Parse(zenderiaMemReader b)
 		{
-			m_end_frame		= (float)b.popUInt();
+			m_end_frame		= b.popUInt();
 			m_loop_top_frame	= b.popInt();
 			m_loop_last_frame	= b.popInt();
 			
@@ -183,7 +183,7 @@ namespace rhyme
 			// Any nonzero word means looping.
 			bool	loop		= b.popUInt() != 0;
 			// One byte holds the work id, followed by three padding bytes.
-			int		plug_work_id= (int)b.popByte();
+			int		plug_work_id= b.popByte();
 			b.Skip(3);
 			
 			uint	elem_num	= 0;

@@ -239,12 +239,9 @@ namespace rhyme
 			// acceleration adds up once per frame step.
 			float b = ap.frame * 0.5f;
 			float a = b * ( ap.frame + 1 );
-			float x = m_param.x * a;
-			float y = m_param.y * a;
-			float z = m_param.z * a;
-			ap.pos.x += x;
-			ap.pos.y += y;
-			ap.pos.z += z;
+			ap.pos.x += m_param.x * a;
+			ap.pos.y += m_param.y * a;
+			ap.pos.z += m_param.z * a;
 		}
 	}
 
@@ -263,12 +260,9 @@ namespace rhyme
 			// The offset swings as sin(frame*speed) scaled by m_param, so it returns to zero
 			// whenever the sine crosses zero.
 			float sin = zenderiaSinCos.Sin( ap.frame * m_speed );
-			float x = m_param.x * sin;
-			float y = m_param.y * sin;
-			float z = m_param.z * sin;
-			ap.pos.x += x;
-			ap.pos.y += y;
-			ap.pos.z += z;
+			ap.pos.x += m_param.x * sin;
+			ap.pos.y += m_param.y * sin;
+			ap.pos.z += m_param.z * sin;
 		}
 		float m_speed;
 	}

@@ -546,8 +546,7 @@ namespace rhyme
 			
 			m_p2child_work	= work;
 
-			int init_resid	= (int)r.popUInt();
-			SetResID(init_resid);
+			SetResID((int)r.popUInt());
 
 			zenderiaTPool<Param>.Get(ref m_param);
 			m_param.SetParam(r);
@@ -732,14 +731,14 @@ namespace rhyme
 					m_ta_h = m_param.uv_rate_v;
 
 					if (m_param.ta_div_u > 1) {
-						m_ta_w /= (float)m_param.ta_div_u;
-						m_ta_div_u = (byte)m_param.ta_div_u;
+						m_ta_w /= m_param.ta_div_u;
+						m_ta_div_u = m_param.ta_div_u;
 					} else {
 						m_ta_div_u = 1;
 					}
 
 					if (m_param.ta_div_v > 1) {
-						m_ta_h /= (float)m_param.ta_div_v;
+						m_ta_h /= m_param.ta_div_v;
 					}
 				} else {
 					m_ta_w = 
@@ -914,7 +913,7 @@ namespace rhyme
 						
 						if (prev_ofs >= 0) {
 							if (prev_ofs < param.skip_calc_frame) {
-								prev_ofs = param.skip_frame * (prev_ofs/(float)param.skip_calc_frame);
+								prev_ofs = param.skip_frame * (prev_ofs/param.skip_calc_frame);
 							} else {
 								prev_ofs = prev_ofs - param.skip_calc_frame + param.skip_frame;
 							}
@@ -923,7 +922,7 @@ namespace rhyme
 						//現在のフレーム位置
 						float now_ofs	= 0;
 						if(offset_frame < param.skip_calc_frame) {
-							now_ofs = param.skip_frame * (offset_frame/(float)param.skip_calc_frame);
+							now_ofs = param.skip_frame * (offset_frame/param.skip_calc_frame);
 						} else {
 							m_is_skip_calc_now = false;
 							now_ofs = offset_frame - param.skip_calc_frame + param.skip_frame;
@@ -1786,7 +1785,7 @@ namespace rhyme
 									} else {
 										// Example: ta_loop 10, frame 25 gives 2.5, which becomes
 										// 0.5, so frame index 4 of 8.
-										float ta_param_frame = (float)(ptcl.frame / param.ta_loop);
+										float ta_param_frame = ptcl.frame / param.ta_loop;
 										if (ta_param_frame > 1.0f)
 											ta_param_frame -= (int)ta_param_frame;
 
@@ -1805,7 +1804,7 @@ namespace rhyme
 								if (param.ta_type != Param.TA.NORMAL_PLAY) {
 									// Hashes the frame, slot and block so each particle gets a
 									// stable random frame.
-									calc_ta_index = (zenderiaUtil.GetLCG((calc_ta_index+(uint)(1)) | ((uint)(pi<<8)) | ((uint)(bi<<16) + (uint)(m_rand_unique)))) % m_ta_num;
+									calc_ta_index = (zenderiaUtil.GetLCG((calc_ta_index+1) | ((uint)(pi<<8)) | ((uint)(bi<<16) + m_rand_unique))) % m_ta_num;
 								}
 								calc_ta_index+=param.ta_top;
 								if (calc_ta_index >= (uint)(m_ta_num+param.ta_top)) {

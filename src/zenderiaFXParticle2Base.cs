@@ -120,7 +120,7 @@ namespace rhyme
 
 			// Every emitter gets a fresh random seed, so identical effects do not emit
 			// identically.
-			m_rand.SetSeed( (uint)UnityEngine.Random.Range( 0.0f, (float)UInt32.MaxValue ));
+			m_rand.SetSeed( (uint)UnityEngine.Random.Range( 0.0f, UInt32.MaxValue ));
 		}
 
 		protected void SetTwoColors( Color color, float mode, float mag  )

@@ -18,13 +18,13 @@ public class zenderiaSinCos
 		// ワーク配列にsin値をセット.
 		for (int i = 0; i < 256; i++) {
 			// One table entry covers 1/256 of a full turn, starting at sin(0).
-			ms_tbl0[i] = Mathf.Sin(i/(float)256 * 3.1415926535897932384626433832795f*2);
+			ms_tbl0[i] = Mathf.Sin(i/256f * Mathf.PI*2);
 		}
 		// ワーク配列から補間値を計算.
 		for (int i = 0; i < 256; i++) {
 			// The step to the next entry is divided by 65536, so multiplying by the low 16 bits of
 			// the phase interpolates; index 255 wraps to 0.
-			ms_tbl1[i] = (float)((ms_tbl0[(i+1)&255] - ms_tbl0[i])/65536); // 線形補間値.
+			ms_tbl1[i] = (ms_tbl0[(i+1)&255] - ms_tbl0[i])/65536; // 線形補間値.
 		}
 	}
 
@@ -35,7 +35,7 @@ public class zenderiaSinCos
 		// ２π＝１として基底ベクトルを変換.
 		r = r*0.159155f - (int)r;
 		// ２４bit値に変換.
-		int r2 = (int)(r*((float)(1 << 24))) & 0xffffff;
+		int r2 = (int)(r*(1 << 24)) & 0xffffff;
 		// 下位１６ビットを補間用に取得.
 		float r0 = r2 & 0xffff;
 		// The top 8 of the 24 bits choose a table entry, and the low 16 bits are the step within
@@ -53,7 +53,7 @@ public class zenderiaSinCos
 		// ２π＝１として基底ベクトルを変換.
 		r = r*0.159155f - (int)r;
 		// ２４bit値に変換.
-		int r2 = (int)(r*((float)(1 << 24))) & 0xffffff;
+		int r2 = (int)(r*(1 << 24)) & 0xffffff;
 		// 下位１６ビットを補間用に取得.
 		float r0 = r2 & 0xffff;
 		r2 >>= 16;
@@ -66,7 +66,7 @@ public class zenderiaSinCos
 		// ２π＝１として基底ベクトルを変換.
 		r = r*0.159155f - (int)r;
 		// ２４bit値に変換.
-		int r2 = (int)(r*((float)(1 << 24)) + (float)(1 << 22)) & 0xffffff;
+		int r2 = (int)(r*(1 << 24) + (1 << 22)) & 0xffffff;
 		// 下位１６ビットを補間用に取得.
 		float r0 = r2 & 0xffff;
 		r2 >>= 16;

@@ -19,14 +19,14 @@ namespace rhyme
             // This gives a root estimate only if f and ui share storage in zenderiaBitKeep. Adding
             // and shifting halves the exponent, and there is no refinement step.
             zenderiaBitKeep.instance.f = f ;
-            zenderiaBitKeep.instance.ui = (zenderiaBitKeep.instance.ui + (uint)1065353216)>>1 ;
+            zenderiaBitKeep.instance.ui = (zenderiaBitKeep.instance.ui + 1065353216)>>1 ;
             return zenderiaBitKeep.instance.f ;
         }
 
         // 平方根
         public static float Sqrt( float f )
         {
-            return (float)System.Math.Sqrt((double)f) ;
+            return (float)System.Math.Sqrt(f) ;
         }
 
         // 逆平方根
@@ -43,18 +43,18 @@ namespace rhyme
                 // 3906.25, whose inverse root 0.016 divided by 16 is 0.001.
                 f = (float)System.Math.Floor( f ) ;
                 f *= 0.00390625f ;
-                uint v = (uint)( (ulong)0xffffffffbe800000 - zenderiaBitKeep.conv( f ) ) >> 1 ;
+                uint v = (uint)( 0xffffffffbe800000 - zenderiaBitKeep.conv( f ) ) >> 1 ;
                 double t = zenderiaBitKeep.conv( v ) ;
-                double o = (double)f ;
+                double o = f ;
                 t = t * 1.47 - o * 0.47 * t * t * t ;
                 t = ( 3.0 - t * t * o ) * 0.03125 * t ;
                 return (float)t ;
             }
             else
             {
-                uint v = (uint)( (ulong)0xffffffffbe800000 - zenderiaBitKeep.conv( f ) ) >> 1 ;
+                uint v = (uint)( 0xffffffffbe800000 - zenderiaBitKeep.conv( f ) ) >> 1 ;
                 double t = zenderiaBitKeep.conv( v ) ;
-                double o = (double)f ;
+                double o = f ;
                 // The estimate is refined twice in double precision. The second step is the Newton
                 // step t * (3 - t*t*f) / 2.
                 t = t * 1.47 - o * 0.47 * t * t * t ;
