@@ -714,7 +714,7 @@ namespace rhyme
 					SetTwoColors(new Color(m_param.color2.x, m_param.color2.y, m_param.color2.z, c2_mul), cycle, (1 << m_param.color_mag));
 				}
 
-				InitMesh((int)create_poly_num, new Color(1, 1, 1, 1), init_uvs);
+				InitMesh((int)create_poly_num, new Color(1, 1, 1, 1), ms_full_uvs);
 
 
 				//テクスチャアニメーション
@@ -2524,12 +2524,6 @@ namespace rhyme
 
 			InitRender(calc_max_ptcl_num);
 		}
-
-		private static Vector2[] init_uvs = { new Vector2(	0,			0			),
-			new Vector2(	1,			0			),
-			new Vector2(	0,			1			),
-			new Vector2(	1,			1			)
-		};
 
 		private static float[] _emit_param_out = new float[5];
 	}
