@@ -6,7 +6,7 @@ using T = rhyme.zenderiaFXBinary.DATA_TYPE;
 
 namespace rhyme.Tests
 {
-	// The rules the jobs rest on.
+	// The rules the effects rest on.
 	public class RuleTests : FxTest
 	{
 		private static zenderiaFX4KeyAnimValue.Param Param(Func<Rec, Rec> write)

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace rhyme.Tests
 {
-	// Job 7: sound triggers.
-	public class JobSoundTests : FxTest
+	// Sound triggers.
+	public class SoundTests : FxTest
 	{
 		private static readonly Effect.Sound[] SOUNDS = { new Effect.Sound { id = 7, ratio = 0.5f, clip = "boom" } };
 

@@ -73,8 +73,8 @@ namespace rhyme.Tests
 		}
 	}
 
-	// Job 9: script effects.
-	public class JobScriptTests : FxTest
+	// Script effects.
+	public class ScriptTests : FxTest
 	{
 		[Fact]
 		public void ScriptEffectIsFoundByNameAndPlaysFromBytes()

@@ -5,8 +5,8 @@ using T = rhyme.zenderiaFXBinary.DATA_TYPE;
 
 namespace rhyme.Tests
 {
-	// Job 2: an effect component in a scene.
-	public class JobSceneTests : FxTest
+	// An effect component in a scene.
+	public class SceneTests : FxTest
 	{
 		private static zenderiaFXBinary AddEffect(GameObject go, byte[] bytes)
 		{

@@ -6,8 +6,8 @@ using T = rhyme.zenderiaFXBinary.DATA_TYPE;
 
 namespace rhyme.Tests
 {
-	// Job 4: particle emitters.
-	public class JobParticleTests : FxTest
+	// Particle emitters.
+	public class ParticleTests : FxTest
 	{
 		private static zenderiaFX PlayEmitter(P2 p2)
 		{

@@ -5,8 +5,8 @@ using T = rhyme.zenderiaFXBinary.DATA_TYPE;
 
 namespace rhyme.Tests
 {
-	// Job 8: resources and materials.
-	public class JobResourceTests : FxTest
+	// Resources and materials.
+	public class ResourceTests : FxTest
 	{
 		private static byte[] TwoSprites()
 		{

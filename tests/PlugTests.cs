@@ -5,8 +5,8 @@ using T = rhyme.zenderiaFXBinary.DATA_TYPE;
 
 namespace rhyme.Tests
 {
-	// Job 3: the plug tree and its works.
-	public class JobPlugTests : FxTest
+	// The plug tree and its works.
+	public class PlugTests : FxTest
 	{
 		[Fact]
 		public void LinearWorksMoveThePlugAtTheRatio()

@@ -4,8 +4,8 @@ using Xunit;
 
 namespace rhyme.Tests
 {
-	// Job 10: cameras and culling.
-	public class JobCameraTests : FxTest
+	// Cameras and culling.
+	public class CameraTests : FxTest
 	{
 		private static readonly byte[] SPRITE = Effect.File(100, 1, r => r.Plug(0, 100, p => p.Sprite(1, 1)));
 

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace rhyme.Tests
 {
-	// Job 11: housekeeping.
-	public class JobHousekeepingTests : FxTest
+	// Housekeeping.
+	public class HousekeepingTests : FxTest
 	{
 		private static readonly byte[] SHORT = Effect.File(5, 1, r => r.Plug(0, 5, p => p.Sprite(1, 1).Sound(0, 1)),
 			sounds: new[] { new Effect.Sound { id = 1, ratio = 2, clip = "none" } });

@@ -5,8 +5,8 @@ using T = rhyme.zenderiaFXBinary.DATA_TYPE;
 
 namespace rhyme.Tests
 {
-	// Jobs 5 and 6: sprites and trails.
-	public class JobSpriteTrailTests : FxTest
+	// Sprites and trails.
+	public class SpriteTrailTests : FxTest
 	{
 		[Fact]
 		public void SpriteIsOneColouredQuadOfItsSizeFacingTheCameraWhileItsPlugIsEnabled()

@@ -7,8 +7,8 @@ using T = rhyme.zenderiaFXBinary.DATA_TYPE;
 
 namespace rhyme.Tests
 {
-	// Job 1: play an exported binary effect by name.
-	public class JobBinaryTests : FxTest
+	// Playing an exported binary effect by name.
+	public class BinaryTests : FxTest
 	{
 		[Fact]
 		public void OneShotByNamePlaysDrawsEndsAndDeletesItself()
