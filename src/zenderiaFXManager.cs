@@ -34,7 +34,7 @@ public class zenderiaFXManager
 	public static Color		MasterColor = new Color(1.0f, 1.0f, 1.0f, 1.0f);
 	//! @brief パーティクルのAABB
 	//! @note パーティクル初期化時に登録してください。\
-	//! レンダリング時のカルネリング判定などに利用します。
+	//! レンダリング時のカリング判定などに利用します。
 	public static Bounds	MeshBounds = new Bounds(Vector3.zero, new Vector3(10f, 10f, 10f));
 	//! @brief カリングに利用するカメラ
 	//! @note カリングを行う場合はGameMain側で設定して下さい
@@ -70,7 +70,7 @@ public class zenderiaFXManager
 	public static bool EnableLog = true;
 	//! @brief 中間バッファ用のStringBuilder
 	//! @note ログ処理やテンプレート引数生成時の連結処理に利用するStringBuilder\
-	//! 文字列の連結にはStringBuirderを使って下さい。
+	//! 文字列の連結にはStringBuilderを使って下さい。
 	private static StringBuilder ms_sb = new StringBuilder(128);
 
 	public static void Log(string str)
@@ -256,7 +256,7 @@ public class zenderiaFXManager
 
 	//! @brief zenderiaFX演出の作成
 	//! @note GameObject + zenderiaFXNullの組み込み情報を持ってるクラスを作成する。\
-	//! 後でrymFXBneeryなどに切り替えることもできるクラスになっている。\
+	//! 後でrymFXBinaryなどに切り替えることもできるクラスになっている。\
 	//! ファイル形式などによって使い分けられると便利と思われるので\
 	//! ゲーム演出に合わせて拡張方法を考えて下さい。
 	//! @see OneShot()

@@ -25,7 +25,7 @@ namespace rhyme
 				NODRAW_FOR_CHILD	= 128,	//! 子がある場合は自身を描画しない
 			}
 
-			public uint				flags;					//! DEF_FLAGの組み合わせ
+			public uint				flags;					//! FLAGの組み合わせ
 			public float			skip_frame;				//! スキップフレーム
 			public float			skip_calc_frame;		//! スキップ計算フレーム
 

@@ -317,8 +317,8 @@ namespace rhyme
 			FreeChild( child_objects, child_objects.Length );
 		}
 		/// <summary>
-		/// Every slot is nulled, including INVALID ones. Without the RELEASE_POOL flag, a live
-		/// child goes back to the emitter list: the root's if this is a child, otherwise this
+		/// Every slot is nulled, including INVALID ones. Without the DELETE_WITH_PARENT flag, a
+		/// live child goes back to the emitter list: the root's if this is a child, otherwise this
 		/// object's own. With the flag, it returns to the pool.
 		/// </summary>
 		protected void FreeChild( zenderiaFXObjectBase[] child_objects, int size )
@@ -471,7 +471,7 @@ namespace rhyme
 							plug.scale = info.scale;
 						}
 						// Position always follows the particle. Rotation, scale and colour follow
-						// it only when their STATUS flag is set.
+						// it only when their EXTEND flag is set.
 						plug.pos = info.pos;
 
 						// The slot may have become INVALID in this same iteration. The child's
